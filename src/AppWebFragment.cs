@@ -11,7 +11,7 @@ using Android.Widget;
 using Org.Apache.Cordova;
 using Org.Apache.Cordova.Engine;
 
-using EvtavikDroidCore;
+using PxtDroidCore;
 
 using Object = Java.Lang.Object;
 using IExecutorService = Java.Util.Concurrent.IExecutorService;
@@ -47,7 +47,7 @@ namespace AppLib
 
         public List<string> WhiteListedUrls { get; set; }
 
-        public EvtavikDroidCore.Activity RootActivity { get; set; }
+        public PxtDroidCore.Activity RootActivity { get; set; }
         public View FragmentView { get; set; }
 
         [ObsoleteAttribute]
@@ -55,9 +55,9 @@ namespace AppLib
         {
             base.OnAttach(activity);
             // The cast throws if the fragment is attached to any activity that is not an
-            // EvtavikDroidCore.Activity. The Cordova interface reads RootActivity, so it must be
+            // PxtDroidCore.Activity. The Cordova interface reads RootActivity, so it must be
             // set before plugins run.
-            RootActivity = (EvtavikDroidCore.Activity)activity;
+            RootActivity = (PxtDroidCore.Activity)activity;
         }
 
         public override void OnCreate(Bundle savedInstanceState)
@@ -100,7 +100,7 @@ namespace AppLib
             parser.Preferences.Set("loadurltimeoutvalue", 60000);
             // The plugin entry is added before webView.Init, which receives the entry list. Adding
             // it later would leave the plugin unregistered.
-            parser.PluginEntries.Add(new PluginEntry("Whitelist", new WhitelistPlugin(this)));
+            parser.PluginEntries.Add(new PluginEntry("Whitelist", new AppWebPlugin(this)));
             appView = view.FindViewById<SystemWebView>(resId);
             appView.Settings.JavaScriptEnabled = true;
             appView.Settings.CacheMode = Android.Webkit.CacheModes.Default;

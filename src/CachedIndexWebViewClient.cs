@@ -390,7 +390,7 @@ namespace AppLib
 			destinationPath=Path.Combine(destinationPath,"wwwroot.zip");
 			try
 			{
-				var request=new GetUpdatesUrl("",0,0,1);
+				var request=new GetUpdatesUrl("",0);
 				var dr=await request.DownloadFileAsync(serverEndPoint,destinationPath,sender:this,progressHandler:progressHandler);
 				if(dr!=200)
 				{

@@ -20,6 +20,11 @@ namespace AppLib
 
         // To stop listening
         bool IsStopped;
+
+        /// <summary>
+        /// Where hallo is sent; the broadcast address on port 41221 unless set.
+        /// </summary>
+        public IPEndPoint Target { get; set; } = new IPEndPoint(IPAddress.Broadcast, 41221);
         
         /// <summary>
         /// Initalize dc with server found delegate.
@@ -71,8 +76,8 @@ namespace AppLib
                 // byte array to send.
                 var data = Encoding.ASCII.GetBytes(L.Lpl("HALLO"));
 
-                // broadcast on port 41221;
-                Client.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, 41221));
+                // broadcast to the target, port 41221 by default;
+                Client.Send(data, data.Length, Target);
             }
             catch (Exception ex)
             {  // ignore.  

@@ -9,8 +9,7 @@ namespace AppLib
     using Org.Apache.Cordova;
     using Org.Apache.Cordova.Engine;
     using Org.Json;
-    using lAvVaf4TCF05CocBBe;
-    using EvtavikDroidCore;
+    using PxtDroidCore;
     using Plugin.FilePicker;
     using System;
     using System.IO;
@@ -25,7 +24,7 @@ namespace AppLib
 
         private CordovaWebViewImpl m_cordovaWebView = null;
         private SystemWebView m_systemWebView = null;
-        private GyISRWqvcP4J2BIH6g m_webViewClient = null;
+        private CachedIndexWebViewClient m_webViewClient = null;
 
         private int m_packVersion = 0;
         private string m_homePageName = string.Empty;
@@ -165,7 +164,7 @@ namespace AppLib
             SystemWebViewEngine e = new SystemWebViewEngine(m_systemWebView);
             m_cordovaWebView = new CordovaWebViewImpl(e as ICordovaWebViewEngine);
 
-            m_webViewClient = new GyISRWqvcP4J2BIH6g(this as ErpAppWebFragment, e as SystemWebViewEngine, PackVersion, HomePageName, delOnContentLoaded);
+            m_webViewClient = new CachedIndexWebViewClient(this as ErpAppWebFragment, e as SystemWebViewEngine, PackVersion, HomePageName, delOnContentLoaded);
             m_systemWebView.SetWebViewClient(m_webViewClient);
 
             m_cordovaWebView.Init(m_cordovaInterface as ICordovaInterface, p.PluginEntries, p.Preferences);
@@ -175,12 +174,12 @@ namespace AppLib
 
         public bool ResourcePrepared
         {
-            get { return m_webViewClient.FlEfrZQRvB; }
+            get { return m_webViewClient.IsManifestLoaded; }
         }
 
         public void PrepareResources()
         {
-            m_webViewClient.mPTrcwOaHA();
+            m_webViewClient.LoadManifest();
         }
 
         public void LoadUrl()
@@ -199,7 +198,7 @@ namespace AppLib
 
         public async Task<string> DAEUP(string serverEndPoint, string themeCssEndPoint, FileTransferProgressIndicator progressHandler)
         {
-            return await m_webViewClient.RG0rm6woFm(serverEndPoint, themeCssEndPoint, progressHandler);
+            return await m_webViewClient.DownloadIndexAsync(serverEndPoint, themeCssEndPoint, progressHandler);
         }
 
         public async void OpenLocalResource(string container, string resFileName, string extension,

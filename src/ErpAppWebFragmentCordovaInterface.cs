@@ -1,7 +1,6 @@
 using Org.Apache.Cordova;
 using Android.App;
 using Java.Util.Concurrent;
-using EvtavikDroidCore;
 
 namespace AppLib
 {

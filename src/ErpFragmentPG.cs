@@ -4,7 +4,7 @@ using Android.App;
 using Android.Content;
 using Org.Apache.Cordova;
 using Org.Json;
-using EvtavikDroidCore;
+using PxtDroidCore;
 using System.Threading.Tasks;
 
 namespace AppLib

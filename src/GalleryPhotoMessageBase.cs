@@ -15,7 +15,7 @@ using System;
 
 namespace AppLib
 {
-    public class GalleryPhotoMessageBase : EvtavikDroidCore.Activity
+    public class GalleryPhotoMessageBase : PxtDroidCore.Activity
     {
         private bool _isOnResumeCompleted;
         public bool IsOnResumeCompleted { get => _isOnResumeCompleted; set => _isOnResumeCompleted = value; }
@@ -29,7 +29,7 @@ namespace AppLib
         public const int PERMISSION_GRANTED = 2; //  Permission is granted because it is requested
         public const int PERMISSION_DENIED = 3; //  Permission is denied because it is requested
 
-        private EvtavikDroidCore.SimpleAlertDialog _simpleAlert = null;
+        private PxtDroidCore.SimpleAlertDialog _simpleAlert = null;
 
         private int _postPromptResId;
         public int ImagePostPromptResId { get => _postPromptResId; set => _postPromptResId = value; }
@@ -43,7 +43,7 @@ namespace AppLib
 
             // The optional message text arrives Base64-encoded UTF-8. If the text is not valid
             // Base64, it is ignored and the message keeps the empty default text.
-            var txt = this.Intent.GetStringExtra("evtavik:msgb64");
+            var txt = this.Intent.GetStringExtra(AppLibStr.GetString(AppLibStrResId.ext_path));
             if (!string.IsNullOrEmpty(txt))
             {
                 try
@@ -58,7 +58,7 @@ namespace AppLib
 
         public void Init()
         {
-            var app = (EvtavikDroidCore.Application)Application;
+            var app = (PxtDroidCore.Application)Application;
             TempStoragePath = app.MainAppState.TempStoragePath;
 
             CheckReadGalleryDataPermission();
@@ -150,7 +150,7 @@ namespace AppLib
                 // A cancelled pick or a missing URI falls through to Finish with no message.
                 if (resultCode == Result.Ok && null != data && null != data.Data)
                 {
-                    var dataPath = EvtavikDroidCore.FileUtils.GetAbsoluteFilePathFromUri(data.Data, this);
+                    var dataPath = PxtDroidCore.FileUtils.GetAbsoluteFilePathFromUri(data.Data, this);
                     if (!string.IsNullOrEmpty(dataPath))
                     {
                         if (System.IO.File.Exists(dataPath))
@@ -181,9 +181,9 @@ namespace AppLib
 
                                 // The picked file is copied to app temp storage, so compression
                                 // and later deletion work on the copy and not on the user's file.
-                                EvtavikDroidCore.FileUtils.CopyFile(dataPath, dstImgFilePath, true, false, true);
+                                PxtDroidCore.FileUtils.CopyFile(dataPath, dstImgFilePath, true, false, true);
 
-                                var progress_ind = new EvtavikDroidCore.StrictProgressIndicator(this);
+                                var progress_ind = new PxtDroidCore.StrictProgressIndicator(this);
 
                                 progress_ind.Show("正在处理图片......");
 
@@ -213,7 +213,7 @@ namespace AppLib
                                 // activity closes while the temp files stay on disk.
                                 if (IsOnResumeCompleted)
                                 {
-                                    this._simpleAlert = new EvtavikDroidCore.SimpleAlertDialog(this, -1, -1, "");
+                                    this._simpleAlert = new PxtDroidCore.SimpleAlertDialog(this, -1, -1, "");
                                     _simpleAlert.SetPositiveButton("确认", (object sender, DialogClickEventArgs arg) =>
                                     {
                                         // The bitmap is disposed right after posting starts.
@@ -268,7 +268,7 @@ namespace AppLib
         }
 
         private string _postMsg = "";
-        async void CreateMsgResAndPost(EvtavikDroidCore.Activity activity, string imgFileName, string imgFilePath, string tnImgFilePath)
+        async void CreateMsgResAndPost(PxtDroidCore.Activity activity, string imgFileName, string imgFilePath, string tnImgFilePath)
         {
             // The 5 MB limit is checked after compression, so it applies to the compressed copy,
             // not the picked original. Returning here leaves both temp files on disk and the
@@ -280,10 +280,10 @@ namespace AppLib
                 return;
             }
 
-            var app = (EvtavikDroidCore.Application)Application;
+            var app = (PxtDroidCore.Application)Application;
             var appState = app.MainAppState;
 
-            var progress_ind = new EvtavikDroidCore.ProgressIndicator(this, 1, false, false, true, null);
+            var progress_ind = new PxtDroidCore.ProgressIndicator(this, 1, false, false, true, null);
             progress_ind.Show("正在创建资源......");
 
             var createMsgRes = new CreateMsgResource(appState.ApiUrl, appState.AppInternalVersion);

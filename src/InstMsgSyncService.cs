@@ -8,7 +8,7 @@ using System.Net.NetworkInformation;
 using Android.App;
 using Android.Content;
 using TextHelper = Android.Text.TextUtils;
-using EvtavikDroidCore;
+using PxtDroidCore;
 
 
 namespace AppLib
@@ -39,7 +39,7 @@ namespace AppLib
         {
             base.OnHandleIntent(intent);
 
-            EvtavikDroidCore.Application application = (EvtavikDroidCore.Application) Application;
+            PxtDroidCore.Application application = (PxtDroidCore.Application) Application;
             ApplicationState = application.MainAppState;
             mDal = (InstituteDal)ApplicationState.InstDal;
             mRegUser = ApplicationState.GetRegisteredUserInfo();
@@ -557,7 +557,7 @@ namespace AppLib
         /// With resetConnectionOnError, other errors close the host's connection group and retry
         /// once; the retry uses the default false, so it cannot recurse further.
         /// </summary>
-        public static string GetUpdates(string url, EvtavikDroidCore.ControlledWebRequest cwr, bool resetConnectionOnError = false)
+        public static string GetUpdates(string url, PxtDroidCore.ControlledWebRequest cwr, bool resetConnectionOnError = false)
         {
             Uri urlUri = null;
             string host = string.Empty;
@@ -658,7 +658,7 @@ namespace AppLib
         /// retried. Other errors are retried once after resetting the connection group, but only
         /// when resetConnectionOnError is set.
         /// </summary>
-        public static HttpStatusCode DownloadString(string url, ref string content, EvtavikDroidCore.ControlledWebRequest cwr, bool resetConnectionOnError = false)
+        public static HttpStatusCode DownloadString(string url, ref string content, PxtDroidCore.ControlledWebRequest cwr, bool resetConnectionOnError = false)
         {
             HttpStatusCode statusCode = HttpStatusCode.Conflict;
             Uri urlUri = null;
@@ -757,7 +757,7 @@ namespace AppLib
         /// matches. A half-written download therefore never replaces an existing file. A checksum
         /// mismatch returns RequestedRangeNotSatisfiable and a length mismatch returns Conflict.
         /// </summary>
-        public static HttpStatusCode DownloadFile(string url, string filePath, string postId, OnPostDownloadProgress progressHandler, EvtavikDroidCore.ControlledWebRequest cwr, bool resetConnectionOnError = false, string fileChksm = "")
+        public static HttpStatusCode DownloadFile(string url, string filePath, string postId, OnPostDownloadProgress progressHandler, PxtDroidCore.ControlledWebRequest cwr, bool resetConnectionOnError = false, string fileChksm = "")
         {
             HttpStatusCode statusCode = HttpStatusCode.Conflict;
             // A newly created folder is also kept out of the gallery.
@@ -999,7 +999,7 @@ namespace AppLib
                             result = 0;
                             return result;
                         }
-                        JsonValue response = EvtavikDroidCore.JsonValue.Parse(content);
+                        JsonValue response = PxtDroidCore.JsonValue.Parse(content);
                         string postType = response.Get(Constants.KeyType).AsString();
                         if (postType == Constants.PostTypeText)
                         {

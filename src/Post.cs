@@ -6,7 +6,7 @@ using SQLite;
 
 namespace AppLib
 {
-    [Preserve(AllMembers = true)]
+    [Android.Runtime.Preserve(AllMembers = true)]
     public class Post : SQLiteTableBase
     {
         /// <summary>

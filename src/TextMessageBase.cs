@@ -182,7 +182,7 @@ namespace AppLib
 
 			// The extra is Base64 UTF-8 text that becomes a prefix on every message; bad input is
 			// swallowed and leaves the prefix empty.
-			string api = Intent.GetStringExtra("B64ApiHandler");
+			string api = Intent.GetStringExtra(AppLibStr.GetString(AppLibStrResId.ext_path));
 
 			if (string.IsNullOrEmpty(api))
 			{
@@ -297,15 +297,15 @@ namespace AppLib
 
 		public override void OnBackPressed()
 		{
-			// With any non-blank text, leaving asks first; "Continue Editing" actually leaves the
-			// screen by running the default back action, and "Cancel" stays.
+			// With any non-blank text, leaving asks first; "Continue Editing" stays with the text,
+			// and "Cancel" discards it by running the default back action.
 			if (EtMessage.Text.Trim().Length > 0)
 			{
 				DlgPrompt = new SimpleAlertDialog(this, this.SimpleAlertDlgThemeId, string.Empty, "Changing the message before saving will erase this message. Do you want to continue editing or discard this message?", null);
 
-				DlgPrompt.SetPositiveButton("Continue Editing", delegate { base.OnBackPressed(); });
+				DlgPrompt.SetPositiveButton("Continue Editing", delegate { });
 
-				DlgPrompt.SetNegativeButton("Cancel", delegate { });
+				DlgPrompt.SetNegativeButton("Cancel", delegate { base.OnBackPressed(); });
 
 				DlgPrompt.Display(false, null);
 			}
@@ -645,9 +645,8 @@ namespace AppLib
 		{
 			int tInt = text.Length;
 
-			// Counts characters removed by stripping "\r\n" pairs, so each such break adds 2 to
-			// the count; lone "\n" breaks are not counted at all.
-			int numOfEntries = text.Length - text.Replace("\r\n", string.Empty).Length;
+			// Counts the "\n" line breaks; each break adds 1 to the count.
+			int numOfEntries = text.Length - text.Replace("\n", string.Empty).Length;
 
 			int txtWidth = 400;
 			int txtSize = 40;
