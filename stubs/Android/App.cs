@@ -237,7 +237,7 @@ namespace Android.Content
 
         public SharedPreferences(string name)
         {
-            path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "shared_prefs", name + ".json");
+            path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "shared_prefs", name + ".json");
         }
 
         Dictionary<string, string> Load()
@@ -356,7 +356,12 @@ namespace Android.App
 
     public class Application : Context
     {
-        public Application() { Host.App = this; }
+        /// <summary>Installing the app gives it its data folder, the personal folder.</summary>
+        public Application()
+        {
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
+            Host.App = this;
+        }
         public static Context Context => Host.App;
         public virtual void OnCreate() { }
     }
