@@ -797,7 +797,7 @@ namespace AppLib
                             var responseContentLength = responseStream.ContentLength;
                             using (var stream = responseStream.GetResponseStream())
                             {
-                                stream.ReadTimeout = 20000;
+                                if (stream.CanTimeout) stream.ReadTimeout = 20000;
                                 using (FileStream fs = System.IO.File.Create(tempFilePath))
                                 {
                                     byte[] buffer = new byte[4096];
