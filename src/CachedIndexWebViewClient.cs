@@ -404,7 +404,7 @@ namespace AppLib
 						DirectoryInfo di = new DirectoryInfo(appDataDir);
 						foreach (FileInfo file in di.GetFiles())
 						{
-							file.Delete(); 
+							if(file.FullName!=destinationPath) file.Delete();
 						}
 					}
 					ZipFile.ExtractToDirectory(destinationPath,appDataDir);

@@ -79,3 +79,48 @@ namespace AppLib.Tests
         public override Intent GetFileMessageIntent() { return new Intent(this, typeof(FileScreen)); }
     }
 }
+
+namespace AppLib.Tests
+{
+    using System.Collections.Generic;
+    using Android.Views;
+    using Org.Apache.Cordova.Engine;
+
+    /// <summary>The test app's web fragment: it builds a view holding the web view and initializes.</summary>
+    public class WebFragment : AppWebFragment
+    {
+        public List<string> Events = new List<string>();
+        public int LogoutCount;
+
+        public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
+        {
+            FragmentView = new Android.Widget.FrameLayout(Activity);
+            ((ViewGroup)FragmentView).AddView(new SystemWebView(Activity) { Id = 1 });
+            Initialize(FragmentView, 1, p => Events.Add("progress " + p), u => Events.Add("error " + u), u => Events.Add("start " + u), u => Events.Add("finish " + u));
+            return FragmentView;
+        }
+
+        public override void OnLogoutInitiated() { LogoutCount++; }
+    }
+
+    public class ErpFragment : ErpAppWebFragment
+    {
+        public bool HomeLoaded, Exited;
+        public List<string> Photos = new List<string>();
+
+        public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
+        {
+            FragmentView = new Android.Widget.FrameLayout(Activity);
+            ((ViewGroup)FragmentView).AddView(new SystemWebView(Activity) { Id = 2 });
+            Initialize(FragmentView, 2, () => HomeLoaded = true);
+            return FragmentView;
+        }
+
+        public override void InitExit() { Exited = true; }
+
+        public override void OpenLocalPhotoInViewer(string container, string resFileName, string extension, string shareTitle, string title1, string title2, string title3, string title4, string title5)
+        {
+            lock (Photos) Photos.Add(string.Join("|", container, resFileName, extension, shareTitle, title1, title2, title3, title4, title5));
+        }
+    }
+}
