@@ -84,6 +84,7 @@ namespace AppLib.Tests
             host.AddPost("261205093000-p", "1", "public");
             host.RunSync();
             Assert.Equal("261204083000", SyncState().IndexToken);
+            Assert.True(SyncState().LastSyncAt > DateTime.UtcNow.AddMinutes(-5));
             Assert.Equal("second", PostOf("261205083000-e").Txt);
 
             host.AddPost("261206093000-q", "1", "public again");

@@ -118,6 +118,7 @@ namespace AppLib.Tests
             Host.WaitIdle();
             Server.Dispose();
             Dal.Database.Close();
+            try { Directory.Delete(Home, true); } catch (IOException) { }
         }
     }
 }
