@@ -192,7 +192,6 @@ namespace Android.Content
         public virtual Resources Resources { get; } = new Resources();
         public AssetManager Assets { get; } = new AssetManager();
         public string PackageName => Host.PackageName;
-        public Context ApplicationContext => Host.App;
 
         public string GetString(int resId) { return Resources.GetString(resId); }
 
@@ -207,7 +206,6 @@ namespace Android.Content
         public virtual void SendBroadcast(Intent intent) { Host.SendBroadcast(this, intent); }
         public virtual void StartActivity(Intent intent) { Host.StartActivity(this, intent, -1); }
         public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) { Host.Register(receiver, filter); return null; }
-        public void UnregisterReceiver(BroadcastReceiver receiver) { Host.Unregister(receiver); }
 
         public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) { return new SharedPreferences(name); }
     }
@@ -305,7 +303,6 @@ namespace Android.Content
 
         public string GetStringExtra(string name) { return extras.TryGetValue(name, out var v) ? v as string : null; }
         public int GetIntExtra(string name, int defaultValue) { return extras.TryGetValue(name, out var v) && v is int i ? i : defaultValue; }
-        public Intent GetIntentExtra(string name) { return extras.TryGetValue(name, out var v) ? v as Intent : null; }
 
         public static Intent CreateChooser(Intent target, string title) { return new Intent(ActionChooser).PutExtra(ExtraIntent, target).PutExtra("android.intent.extra.TITLE", title); }
 
@@ -371,7 +368,6 @@ namespace Android.App
         public Intent Intent { get; set; }
         public Application Application { get; internal set; }
         public bool IsFinishing { get; private set; }
-        public bool IsResumed { get; private set; }
         public IWindowManager WindowManager { get; } = new WindowManagerImpl();
         public LayoutInflater LayoutInflater => LayoutInflater.From(this);
 
@@ -382,7 +378,7 @@ namespace Android.App
         }
 
         /// <summary>The host brings the screen back to the front.</summary>
-        public void Resume() { IsResumed = true; OnResume(); }
+        public void Resume() { OnResume(); }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnResume() { }
@@ -395,7 +391,6 @@ namespace Android.App
         {
             if (IsFinishing) return;
             IsFinishing = true;
-            IsResumed = false;
             OnStop();
             Host.Print("activity", GetType().Name + " finished");
         }
@@ -410,11 +405,7 @@ namespace Android.App
             Host.Print("permission", string.Join(",", permissions) + " requested");
         }
 
-        public void StartActivityForResult(Intent intent, int requestCode)
-        {
-            IsResumed = false;
-            Host.StartActivity(this, intent, requestCode);
-        }
+        public void StartActivityForResult(Intent intent, int requestCode) { Host.StartActivity(this, intent, requestCode); }
 
         /// <summary>The host hands back what the started screen or app chose; the screen then resumes.</summary>
         public void DeliverResult(int requestCode, Result resultCode, Intent data)

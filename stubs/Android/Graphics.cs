@@ -198,7 +198,6 @@ namespace Android.Text
             }
         }
 
-        public int LineCount => lines.Count;
         public int Height => (int)Math.Ceiling(lines.Count * lineHeight);
 
         public void Draw(Canvas canvas)

@@ -142,11 +142,6 @@ namespace Android.App
             lock (receivers) receivers.Add(Tuple.Create(receiver, filter));
         }
 
-        internal static void Unregister(BroadcastReceiver receiver)
-        {
-            lock (receivers) receivers.RemoveAll(r => r.Item1 == receiver);
-        }
-
         /// <summary>Reaches the registered receivers and the enabled manifest receivers.</summary>
         internal static void SendBroadcast(Context from, Intent intent)
         {
@@ -189,9 +184,9 @@ namespace Android.App
         // Resources: ids from the Resource classes, values from Resources/values/*.xml.
         static Dictionary<int, Tuple<string, string>> resourceIds;
 
-        internal static Tuple<string, string> ResourceName(int id, bool required = true)
+        static Dictionary<int, Tuple<string, string>> ResourceIds()
         {
-            if (resourceIds == null || !resourceIds.ContainsKey(id))
+            if (resourceIds == null)
             {
                 var ids = new Dictionary<int, Tuple<string, string>>();
                 foreach (var type in AppTypes().Where(t => t.Name == "Resource" && t.IsClass && t.DeclaringType == null))
@@ -206,14 +201,18 @@ namespace Android.App
                 }
                 resourceIds = ids;
             }
-            if (resourceIds.TryGetValue(id, out var name) || !required) return name;
+            return resourceIds;
+        }
+
+        internal static Tuple<string, string> ResourceName(int id)
+        {
+            if (ResourceIds().TryGetValue(id, out var name)) return name;
             throw new Android.Content.Res.Resources.NotFoundException("Resource ID #0x" + id.ToString("x"));
         }
 
         internal static int ResourceId(string kind, string name)
         {
-            ResourceName(-1, false);
-            return resourceIds.First(p => p.Value.Item1 == kind && p.Value.Item2 == name).Key;
+            return ResourceIds().First(p => p.Value.Item1 == kind && p.Value.Item2 == name).Key;
         }
 
         internal static string ResourcesPath => Path.Combine(AppContext.BaseDirectory, "Resources");

@@ -27,10 +27,7 @@ namespace Android.Text
         public string Text { get; }
     }
 
-    public static class TextUtils
-    {
-        public static bool IsEmpty(string text) { return string.IsNullOrEmpty(text); }
-    }
+    public static class TextUtils { }
 }
 
 namespace Android.Views.InputMethods
@@ -270,9 +267,6 @@ namespace Android.Widget
         }
 
         public event EventHandler<StopTrackingTouchEventArgs> StopTrackingTouch;
-
-        /// <summary>The host drags the bar to a value and lets go.</summary>
-        public void Drag(int progress) { Progress = progress; StopTrackingTouch?.Invoke(this, new StopTrackingTouchEventArgs(this)); }
     }
 
     public class AdapterView : ViewGroup
@@ -320,6 +314,5 @@ namespace Android.Widget
         }
 
         public void SetDropDownViewResource(int resource) { }
-        public int Count => Items.Length;
     }
 }

@@ -79,9 +79,8 @@ namespace Android.Webkit
     {
         public static CookieManager Instance { get; } = new CookieManager();
         public bool AcceptsCookies { get; private set; }
-        public bool AcceptsThirdPartyCookies { get; private set; }
         public void SetAcceptCookie(bool accept) { AcceptsCookies = accept; }
-        public void SetAcceptThirdPartyCookies(WebView view, bool accept) { AcceptsThirdPartyCookies = accept; }
+        public void SetAcceptThirdPartyCookies(WebView view, bool accept) { }
     }
 
     public class WebView : View
@@ -204,8 +203,7 @@ namespace Org.Apache.Cordova
     {
         readonly Dictionary<string, string> values = new Dictionary<string, string>();
         public void Set(string name, int value) { values[name.ToLowerInvariant()] = value.ToString(); }
-        public void Set(string name, string value) { values[name.ToLowerInvariant()] = value; }
-        public string GetString(string name, string defaultValue) { return values.TryGetValue(name.ToLowerInvariant(), out var v) ? v : defaultValue; }
+
     }
 
     public class PluginEntry : Java.Lang.Object
@@ -234,9 +232,8 @@ namespace Org.Apache.Cordova
     public class PluginResult : Java.Lang.Object
     {
         public enum Status { NoResult, Ok, Error }
-        public PluginResult(Status status, string message) { ResultStatus = status; Message = message; }
-        public PluginResult(Status status, JSONArray message) { ResultStatus = status; Message = message.ToString(); }
-        public Status ResultStatus { get; }
+        public PluginResult(Status status, string message) { Message = message; }
+        public PluginResult(Status status, JSONArray message) { Message = message.ToString(); }
         public string Message { get; }
         public bool KeepCallback { get; set; }
     }

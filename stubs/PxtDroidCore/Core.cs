@@ -115,10 +115,9 @@ namespace PxtDroidCore
     public class ProgressIndicator
     {
         public ProgressIndicator(Context context, int style, bool indeterminate, bool cancelable, bool modal, Action onCancel) { }
-        public string Message { get; private set; }
-        public void Show(string message) { Message = message; Console.WriteLine("[progress] " + message); }
+        public void Show(string message) { Console.WriteLine("[progress] " + message); }
         public void ResetMessage(string message) { Show(message); }
-        public void Cancel() { Message = null; }
+        public void Cancel() { }
     }
 
     public class StrictProgressIndicator : ProgressIndicator
