@@ -204,8 +204,8 @@ namespace AppLib.Tests
             Assert.Contains(Constants.ActionPostUpdated, host.Actions());
         }
 
-        [Fact]
-        public void RejectedPrivateFeedIsRefetchedAndRetriedOnce()
+        /// <summary>A private post, and a stored private feed base the backend no longer accepts.</summary>
+        string ExpirePrivateFeed()
         {
             host.AddPost("261201100000-a", "1", "Exam on Monday", to: TestHost.Mobile);
             var state = SyncState();
@@ -213,23 +213,25 @@ namespace AppLib.Tests
             state.Source = host.Server.BaseUrl + "feed/expired/";
             state.PublicSource = host.Server.BaseUrl + "feed/public/";
             host.Dal.SaveItem(state);
+            return state.Source;
+        }
+
+        [Fact]
+        public void RejectedPrivateFeedIsRefetchedAndRetriedOnce()
+        {
+            var expired = ExpirePrivateFeed();
 
             host.RunSync();
 
             Assert.Equal(1, PostCount());
             Assert.DoesNotContain(Constants.ActionTokenUpdateFailed, host.Actions());
-            Assert.NotEqual(state.Source, SyncState().Source);
+            Assert.NotEqual(expired, SyncState().Source);
         }
 
         [Fact]
         public void RetryThatFailsAgainReportsTheTokenUpdateFailure()
         {
-            host.AddPost("261201100000-a", "1", "Exam on Monday", to: TestHost.Mobile);
-            var state = SyncState();
-            state.Key = Constants.KeyInstDataBaseSource;
-            state.Source = host.Server.BaseUrl + "feed/expired/";
-            state.PublicSource = host.Server.BaseUrl + "feed/public/";
-            host.Dal.SaveItem(state);
+            var expired = ExpirePrivateFeed();
             host.State.StorageUrl = "http://127.0.0.1:" + TestHost.FreePort() + "/storage/";
 
             host.RunSync();
