@@ -82,6 +82,11 @@ namespace Example
             var screen = (TextScreen)Host.StartActivity(app, new Intent(app, typeof(TextScreen)), -1);
             screen.EtMessage.Text = message;
             screen.BtnSendAsText.PerformClick();
+            if (Host.LastDialog == null)
+            {
+                Console.WriteLine("Nothing was sent: the message is blank.");
+                return 1;
+            }
             Host.LastDialog.GetButton((int)DialogButtonType.Positive).PerformClick();
             Host.WaitFor(() => screen.IsFinishing);
 
