@@ -126,10 +126,13 @@ namespace AppLib
 					return new Android.Webkit.WebResourceResponse("text/html","UTF-8",new MemoryStream(Encoding.UTF8.GetBytes("")));
 				}
 			}
-			var ext=Path.GetExtension(uri);
+			var ext=uri=="/css-override"?".css":Path.GetExtension(uri);
 			var contentType=string.Empty;
 			switch(ext)
 			{
+			case ".html":
+				contentType="text/html";
+				break;
 			case ".css":
 				contentType="text/css";
 				break;
@@ -188,7 +191,7 @@ namespace AppLib
 						}
 					}
 				}
-				return dictionary;
+				return bytes!=null?dictionary:null;
 			}
 			return null;
 		}
@@ -363,6 +366,10 @@ namespace AppLib
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		byte[] DecryptFileBytes(string fpath)
 		{
+			if(File.Exists(fpath)==false)
+			{
+				return null;
+			}
 			byte[] bytesEncrypted=File.ReadAllBytes(fpath);
 			byte[] bytes=Encoding.UTF8.GetBytes(GetPassphrase());
 			bytes=SHA256.Create().ComputeHash(bytes);
@@ -411,8 +418,10 @@ namespace AppLib
 					if(!String.IsNullOrEmpty(themeCssEndPoint))
 					{
 						var themeFpath = Path.Combine(appDataDir, "css-override.css.base64");
-						var client = new WebClient();
-						client.DownloadFile(new Uri(themeCssEndPoint), themeFpath);
+						using(var client = new WebClient())
+						{
+							client.DownloadFile(new Uri(themeCssEndPoint), themeFpath);
+						}
 					}
 					WriteCachedBuildNumber(buildNumber);
 					if(File.Exists(destinationPath)==true)

@@ -236,9 +236,11 @@ namespace AppLib
                             {
                                 try
                                 {
-                                    WebClient webClient = new WebClient();
-                                    string url = this.StorageUrl + this.VolatileStorageId + "/" + resFileName;
-                                    webClient.DownloadFile(new Uri(url), localFilePath);
+                                    using (WebClient webClient = new WebClient())
+                                    {
+                                        string url = this.StorageUrl + this.VolatileStorageId + "/" + resFileName;
+                                        webClient.DownloadFile(new Uri(url), localFilePath);
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
@@ -281,7 +283,9 @@ namespace AppLib
                 }
             }
             catch(Exception ex)
-            {}
+            {
+                RootActivity.ShowToast("Unable to open file", Android.Widget.ToastLength.Short, Android.Views.GravityFlags.Center);
+            }
         }
 
         public virtual void OpenLocalPhotoInViewer(string container, string resFileName, string extension,
@@ -300,6 +304,8 @@ namespace AppLib
 
         public void SetLocalData(string container, string dataName, string content, CallbackContext cb = null)
         {
+            PluginResult.Status status = PluginResult.Status.Ok;
+
             try
             {
                 string tempPath = Path.Combine(FileUtils.GetAppDataDirectoryPath(), "ErpDirectory");
@@ -321,13 +327,15 @@ namespace AppLib
                 File.WriteAllBytes(EnsureInsideFolder(baseFolder, Path.Combine(tempPath, dataName)), encryptedData);
             }
             catch (Exception ex)
-            {}
+            {
+                status = PluginResult.Status.Error;
+            }
 
             if (cb != null)
             {
                 try
                 {
-                    PluginResult result = new PluginResult(PluginResult.Status.Ok, "");
+                    PluginResult result = new PluginResult(status, "");
                     result.KeepCallback = false;
                     cb.SendPluginResult(result);
                     cb = null;
@@ -339,6 +347,8 @@ namespace AppLib
 
         public void SetLocalResource(string container, string dataName, string content, CallbackContext cb = null)
         {
+            PluginResult.Status status = PluginResult.Status.Ok;
+
             try
             {
                 string tempPath = Path.Combine(FileUtils.GetAppDataDirectoryPath(), "ErpDirectory");
@@ -356,13 +366,15 @@ namespace AppLib
                 File.WriteAllText(EnsureInsideFolder(baseFolder, Path.Combine(tempPath, dataName)), content, Encoding.UTF8);
             }
             catch (Exception ex)
-            { }
+            {
+                status = PluginResult.Status.Error;
+            }
 
             if (cb != null)
             {
                 try
                 {
-                    PluginResult result = new PluginResult(PluginResult.Status.Ok, "");
+                    PluginResult result = new PluginResult(status, "");
                     result.KeepCallback = false;
                     cb.SendPluginResult(result);
                     cb = null;
@@ -375,6 +387,7 @@ namespace AppLib
         public void GetLocalData(string container, string dataName, CallbackContext cb)
         {
             string fileData = "";
+            PluginResult.Status status = PluginResult.Status.Ok;
 
             try
             {
@@ -410,13 +423,19 @@ namespace AppLib
                 } 
             }
             catch (Exception ex)
-            {}
+            {
+                // Data already read (a legacy file that could not be moved) is still returned.
+                if (string.IsNullOrEmpty(fileData))
+                {
+                    status = PluginResult.Status.Error;
+                }
+            }
 
             if (cb != null)
             {
                 try
                 {
-                    PluginResult result = new PluginResult(PluginResult.Status.Ok, fileData);
+                    PluginResult result = new PluginResult(status, fileData);
                     result.KeepCallback = false;
                     cb.SendPluginResult(result);
                     cb = null;
@@ -429,6 +448,7 @@ namespace AppLib
         public void GetLocalResource(string container, string dataName, CallbackContext cb)
         {
             string fileData = "";
+            PluginResult.Status status = PluginResult.Status.Ok;
 
             try
             {
@@ -452,13 +472,19 @@ namespace AppLib
                 }
             }
             catch (Exception ex)
-            {}
+            {
+                // Data already read (a legacy file that could not be moved) is still returned.
+                if (string.IsNullOrEmpty(fileData))
+                {
+                    status = PluginResult.Status.Error;
+                }
+            }
 
             if (cb != null)
             {
                 try
                 {
-                    PluginResult result = new PluginResult(PluginResult.Status.Ok, fileData);
+                    PluginResult result = new PluginResult(status, fileData);
                     result.KeepCallback = false;
                     cb.SendPluginResult(result);
                     cb = null;
@@ -617,10 +643,11 @@ namespace AppLib
         {
             try
             {
-                using (var reader = new StreamReader(RootActivity.Assets.Open(assetFilePath)))
+                using (var asset = RootActivity.Assets.Open(assetFilePath))
+                using (var reader = new MemoryStream())
                 {
-                    var jsonData = reader.ReadToEnd();
-                    return System.Text.Encoding.ASCII.GetBytes(jsonData);
+                    asset.CopyTo(reader);
+                    return reader.ToArray();
                 }
             }
             catch (Exception ex)

@@ -476,10 +476,10 @@ namespace AppLib
         /// Determines if the Plugin wants to navigate anywhere.
         /// </summary>
         /// <param name="p0">The url being requested for navigation.</param>
-        /// <returns>Always true.</returns>
+        /// <returns>True for the app's own pages; otherwise null, so Cordova's default decides.</returns>
         public override Java.Lang.Boolean ShouldAllowNavigation(string p0)
         {
-            return new Java.Lang.Boolean(true);
+            return IsAppContent(p0) ? new Java.Lang.Boolean(true) : null;
         }
 
         #endregion
@@ -490,10 +490,10 @@ namespace AppLib
         /// Determines if the Plugin wants to handle a particular URL.
         /// </summary>
         /// <param name="p0">The URL being requested.</param>
-        /// <returns>Always true.</returns>
+        /// <returns>True for the app's own content; otherwise null, so Cordova's default decides.</returns>
         public override Java.Lang.Boolean ShouldAllowRequest(string p0)
         {
-            return new Java.Lang.Boolean(true);
+            return IsAppContent(p0) ? new Java.Lang.Boolean(true) : null;
         }
 
         #endregion
@@ -504,10 +504,19 @@ namespace AppLib
         /// Determines if the Plugin wants to open the given URL externally.
         /// </summary>
         /// <param name="p0">The URL being requested.</param>
-        /// <returns>Always true.</returns>
+        /// <returns>True for web addresses; otherwise null, so Cordova's default decides.</returns>
         public override Java.Lang.Boolean ShouldOpenExternalUrl(string p0)
         {
-            return new Java.Lang.Boolean(true);
+            bool web = p0 != null && (p0.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || p0.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
+            return web ? new Java.Lang.Boolean(true) : null;
+        }
+
+        /// <summary>
+        /// The app's own pages: its assets and the cached index the web view client serves.
+        /// </summary>
+        private static bool IsAppContent(string url)
+        {
+            return url != null && (url.StartsWith("file:///android_asset/", StringComparison.Ordinal) || url.StartsWith("https://w3gen", StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion

@@ -127,7 +127,7 @@ namespace AppLib.Tests
             var client = ClientOf(fragment);
             var pack = Path.Combine(host.Home, "pack");
             Directory.CreateDirectory(pack);
-            Encrypt(client, "/index.html|f1\n/app.js|f2\n/logo.png|f3", Path.Combine(pack, "manifest_5.base64"));
+            Encrypt(client, "/index.html|f1\n/app.js|f2\n/logo.png|f3\n/gone.js|f4", Path.Combine(pack, "manifest_5.base64"));
             Encrypt(client, "<html>Home</html>", Path.Combine(pack, "f1"));
             Encrypt(client, "var a = 1;", Path.Combine(pack, "f2"));
             File.WriteAllText(Path.Combine(pack, "f3"), "not encrypted");
@@ -147,8 +147,11 @@ namespace AppLib.Tests
             var js = client.ShouldInterceptRequest(view, "https://w3gen.school/app.js");
             Assert.Equal("text/javascript", js.MimeType);
             Assert.Equal("var a = 1;", new StreamReader(js.Data).ReadToEnd());
-            Assert.Equal("body{color:red}", new StreamReader(client.ShouldInterceptRequest(view, "https://w3gen.school/css-override").Data).ReadToEnd());
-            foreach (var empty in new[] { "https://w3gen.school/missing.js", "https://w3gen.school/logo.png" })
+            Assert.Equal("text/html", client.ShouldInterceptRequest(view, "https://w3gen.school/index.html").MimeType);
+            var css = client.ShouldInterceptRequest(view, "https://w3gen.school/css-override");
+            Assert.Equal("text/css", css.MimeType);
+            Assert.Equal("body{color:red}", new StreamReader(css.Data).ReadToEnd());
+            foreach (var empty in new[] { "https://w3gen.school/missing.js", "https://w3gen.school/logo.png", "https://w3gen.school/gone.js" })
             {
                 var answer = client.ShouldInterceptRequest(view, empty);
                 Assert.Equal("text/html", answer.MimeType);
@@ -159,6 +162,12 @@ namespace AppLib.Tests
             view.Navigate("https://w3gen.school/index.html");
             view.Navigate("https://example.org/");
             Assert.Equal("https://example.org/", Host.ExternalIntents.Single().Data.ToString());
+            var plugin = new ErpFragmentPG(fragment);
+            Assert.True(plugin.ShouldAllowNavigation("https://w3gen.school/index.html").Value && plugin.ShouldAllowRequest("file:///android_asset/www/app.js").Value);
+            Assert.Null(plugin.ShouldAllowNavigation("https://example.org/"));
+            Assert.Null(plugin.ShouldAllowRequest("https://example.org/app.js"));
+            Assert.True(plugin.ShouldOpenExternalUrl("https://example.org/").Value);
+            Assert.Null(plugin.ShouldOpenExternalUrl("file:///sdcard/notes.txt"));
             var handler = new SslErrorHandler();
             client.OnReceivedSslError(view, handler, new Android.Net.Http.SslError("https://w3gen.school/"));
             Assert.True(handler.IsCancelled);
