@@ -26,9 +26,10 @@ namespace AppLib
         {
             try
             {
-                // Replaces any JsonOutput extra the sender supplied with an empty JSON object
-                // before the callback reads the intent.
-                intent.PutExtra("JsonOutput", "{}");
+                // A broadcast without a JsonOutput extra gets an empty JSON object before the
+                // callback reads the intent; a payload the sender supplied is kept.
+                if (intent.GetStringExtra("JsonOutput") == null)
+                    intent.PutExtra("JsonOutput", "{}");
                 int code = intent.GetIntExtra("ResultCode", 0);
                 // Requires the two-argument constructor. With the parameterless one, activity is
                 // null and the exception is swallowed.

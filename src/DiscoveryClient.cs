@@ -178,8 +178,12 @@ namespace AppLib
                 }
                 catch (Exception ex)
                 {
-                    // stop listening.
-                    break;
+                    // a reply that can't be parsed or handled is skipped; stop listening once
+                    // the client fails (closed or never bound).
+                    if (ex is SocketException || ex is InvalidOperationException)
+                    {
+                        break;
+                    }
                 }
             }
         }

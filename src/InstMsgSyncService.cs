@@ -47,6 +47,8 @@ namespace AppLib
             BroadcastCompletion(Constants.ActionMsgSyncActiveStatusChange, 1, 200);
             if (mDal == null)
             {
+                ApplicationState.IsMsgSyncCallInProgress = false;
+                BroadcastCompletion(Constants.ActionMsgSyncActiveStatusChange, 1, 200);
                 return;
             }
 
@@ -221,6 +223,8 @@ namespace AppLib
             if (String.IsNullOrEmpty(publicInstDataValidityCheckUrl) || (!String.IsNullOrEmpty(mRegUser.MobileNo) && String.IsNullOrEmpty(instDataValidityCheckUrl)))
             {
                 GetBaseIndex(out instDataValidityCheckUrl, out publicInstDataValidityCheckUrl);
+                state.Source = instDataValidityCheckUrl;
+                state.PublicSource = publicInstDataValidityCheckUrl;
                 if (String.IsNullOrEmpty(instDataValidityCheckUrl) && (String.IsNullOrEmpty(publicInstDataValidityCheckUrl)))
                 {
                     return 2;
@@ -574,9 +578,9 @@ namespace AppLib
                 if (req != null)
                 {
                     req.ConnectionGroupName = host;
-                    // The If-Modified-Since value is the current UTC time written with a literal
-                    // "UTC" suffix.
-                    req.Headers.Add("If-Modified-Since", DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss") + " UTC");
+                    // The If-Modified-Since value is the current UTC time. The header is
+                    // restricted, so it is set through its property; adding it by name throws.
+                    req.IfModifiedSince = DateTime.UtcNow;
                     req.Accept = "application/json, text/javascript, */*; q=0.01";
                     req.Headers.Add("Accept-Charset", "identity");
                     req.Headers.Add("Accept-Encoding", "identity");
@@ -861,7 +865,7 @@ namespace AppLib
             }
             catch (WebException wex)
             {
-                System.IO.File.Delete(filePath);
+                System.IO.File.Delete(tempFilePath);
                 if (wex.Response != null)
                 {
                     HttpWebResponse err = wex.Response as HttpWebResponse;
@@ -878,7 +882,7 @@ namespace AppLib
                         catch (Exception)
                         {
                         }
-                        return DownloadFile(url, filePath, postId, progressHandler, cwr, false);
+                        return DownloadFile(url, filePath, postId, progressHandler, cwr, false, fileChksm);
                     }
                     if (err.StatusCode == System.Net.HttpStatusCode.NotFound)
                     {
@@ -898,12 +902,12 @@ namespace AppLib
                     catch (Exception)
                     {
                     }
-                    return DownloadFile(url, filePath, postId, progressHandler, cwr);
+                    return DownloadFile(url, filePath, postId, progressHandler, cwr, false, fileChksm);
                 }
             }
             catch (Exception)
             {
-                System.IO.File.Delete(filePath);
+                System.IO.File.Delete(tempFilePath);
             }
             return statusCode;
         }

@@ -110,21 +110,8 @@ namespace AppLib.Tests
             Assert.Equal((int)HttpStatusCode.RequestedRangeNotSatisfiable, PostOf(post.Key).LastErrorCode);
 
             host.Dal.SaveItem(new PostFields { Key = post.Key, FileChecksum = FileSyncService.GetFileChecksum(host.ServerPath("files", "res2")) });
-            var peer = new TcpListener(IPAddress.Loopback, 0);
-            peer.Start();
-            Task.Run(() =>
-            {
-                using (var client = peer.AcceptTcpClient())
-                {
-                    var stream = client.GetStream();
-                    stream.Read(new byte[4096], 0, 4096);
-                    var answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\nConnection: close\r\n\r\nreport");
-                    stream.Write(answer, 0, answer.Length);
-                }
-            });
-            host.State.StorageUrl = "http://127.0.0.1:" + ((IPEndPoint)peer.LocalEndpoint).Port + "/storage/";
+            host.State.StorageUrl = Peer("HTTP/1.1 200 OK\r\nContent-Length: 100\r\nConnection: close\r\n\r\nreport");
             Download(post.Key);
-            peer.Stop();
             Assert.False(File.Exists(target));
             Assert.Equal(-6, PostOf(post.Key).State);
 
@@ -132,6 +119,37 @@ namespace AppLib.Tests
             Download(post.Key);
             Assert.Equal("report", File.ReadAllText(target));
             Assert.Equal(100, PostOf(post.Key).State);
+
+            // A failed download again, or a retry that brings other bytes, keeps the good file.
+            host.State.StorageUrl = Peer("HTTP/1.1 200 OK\r\nContent-Length: 100\r\nConnection: close\r\n\r\nreport");
+            Download(post.Key);
+            host.State.StorageUrl = Peer("HTTP/1.1 503 Busy\r\nContent-Length: 0\r\nConnection: close\r\n\r\n", "HTTP/1.1 200 OK\r\nContent-Length: 6\r\nConnection: close\r\n\r\nREPORT");
+            Download(post.Key);
+            Assert.Equal("report", File.ReadAllText(target));
+            Assert.False(File.Exists(target + Constants.TempFileExtension));
+            Assert.Equal((int)HttpStatusCode.RequestedRangeNotSatisfiable, PostOf(post.Key).LastErrorCode);
+        }
+
+        /// <summary>A storage server that gives these raw answers, one a connection.</summary>
+        static string Peer(params string[] answers)
+        {
+            var peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            Task.Run(() =>
+            {
+                foreach (var text in answers)
+                {
+                    using (var client = peer.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        stream.Read(new byte[4096], 0, 4096);
+                        var answer = Encoding.ASCII.GetBytes(text);
+                        stream.Write(answer, 0, answer.Length);
+                    }
+                }
+                peer.Stop();
+            });
+            return "http://127.0.0.1:" + ((IPEndPoint)peer.LocalEndpoint).Port + "/storage/";
         }
 
         void Download(string key)
@@ -181,6 +199,13 @@ namespace AppLib.Tests
             Assert.Contains(Constants.ActionRefreshUI + " 200", seen);
             Assert.Contains(Constants.ActionShowNotification + " 3", seen);
             Assert.Equal(new[] { "You have 1 unread messages." }, Host.Toasts);
+
+            string payload = null;
+            receiver = new AppServiceBroadcastReceiver((action, code, intent) => { payload = intent.GetStringExtra("JsonOutput"); return false; }, screen);
+            receiver.OnReceive(screen, new Intent(Constants.ActionRefreshUI).PutExtra("JsonOutput", "{\"posts\":2}"));
+            Assert.Equal("{\"posts\":2}", payload);
+            receiver.OnReceive(screen, new Intent(Constants.ActionRefreshUI));
+            Assert.Equal("{}", payload);
         }
 
         [Fact]
@@ -202,6 +227,12 @@ namespace AppLib.Tests
             Assert.NotEqual(0, host.Dal.GetItem<SyncUpdate>(TestHost.Mobile + ";2;").ID);
             Assert.Contains(Constants.ActionRefreshUI, host.Actions());
             Assert.Contains(Constants.ActionPostUpdated, host.Actions());
+
+            host.Broadcasts.Clear();
+            host.State.InstDal = null;
+            host.RunSync();
+            Assert.False(host.State.IsMsgSyncCallInProgress);
+            Assert.Equal(2, host.Actions().Count(a => a == Constants.ActionMsgSyncActiveStatusChange));
         }
 
         /// <summary>A private post, and a stored private feed base the backend no longer accepts.</summary>
