@@ -55,7 +55,8 @@ namespace AppLib
             {
             base.OnStop();
 
-            if (ConfirmSendDialog != null)
+            // Only a finishing screen drops the dialog; one that only stops shows it on return.
+            if (ConfirmSendDialog != null && IsFinishing)
                 {
                 ConfirmSendDialog.Dismiss();
                 }
@@ -138,7 +139,7 @@ namespace AppLib
                 // copy selected file to destinated strorage
                 var fileName = file.FileName;
                 var dstFilePath =
-                    System.IO.Path.Combine(TempStoragePath, fileName);
+                    System.IO.Path.Combine(TempStoragePath, System.IO.Path.GetFileName(fileName));
                 System.IO.File.WriteAllBytes(dstFilePath, file.DataArray);
                 // Popup confirmation
 
@@ -165,6 +166,7 @@ namespace AppLib
             catch (Exception)
             {
                 Toast.MakeText(Application, AppStrings.TXT_ERROR_NETWORK_FILEBROWSER, ToastLength.Short).Show();
+                Finish();
             }
         }
 
@@ -180,6 +182,7 @@ namespace AppLib
                     Application, AppStrings.TXT_ERROR_FILE_TOO_BIG,
                     ToastLength.Long).Show();
                 System.IO.File.Delete(filePath);
+                Finish();
                 return;
                 }
 
@@ -209,6 +212,8 @@ namespace AppLib
                         AppStrings.TXT_NETWORK_ERROR_N_1,
                         createMsgRes.ResultCode), ToastLength.Long)
                     .Show();
+                System.IO.File.Delete(filePath);
+                Finish();
                 return;
             }
 
@@ -220,6 +225,8 @@ namespace AppLib
                         AppStrings.TXT_NETWORK_ERROR_N_1,
                         createMsgRes.ResultCode), ToastLength.Long)
                     .Show();
+                System.IO.File.Delete(filePath);
+                Finish();
                 return;
             }
 
@@ -239,6 +246,8 @@ namespace AppLib
                         AppStrings.TXT_NETWORK_ERROR_N_1,
                         initMsgRes.ResultCode), ToastLength.Long)
                     .Show();
+                System.IO.File.Delete(filePath);
+                Finish();
                 return;
             }
 

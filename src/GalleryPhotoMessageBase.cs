@@ -73,8 +73,9 @@ namespace AppLib
         protected override void OnStop()
         {
             base.OnStop();
-            // The alert is dismissed when the activity stops, so it does not outlive the window.
-            if (_simpleAlert != null)
+            // The alert is dismissed when the activity finishes, so it does not outlive the window;
+            // an activity that only stops keeps it, and it shows again when the user returns.
+            if (_simpleAlert != null && IsFinishing)
                 _simpleAlert.Dismiss();
         }
 
@@ -271,12 +272,14 @@ namespace AppLib
         async void CreateMsgResAndPost(PxtDroidCore.Activity activity, string imgFileName, string imgFilePath, string tnImgFilePath)
         {
             // The 5 MB limit is checked after compression, so it applies to the compressed copy,
-            // not the picked original. Returning here leaves both temp files on disk and the
-            // activity open.
+            // not the picked original. Both temp files are removed and the picker opens again.
             FileInfo imgFileInfo = new FileInfo(imgFilePath);
             if (imgFileInfo.Length > 5 * 1024 * 1024)
             {
                 Toast.MakeText(Application, "文件的大小大于5M字节，请重新选择文件", ToastLength.Long).Show();
+                System.IO.File.Delete(imgFilePath);
+                System.IO.File.Delete(tnImgFilePath);
+                CheckReadGalleryDataPermission();
                 return;
             }
 
@@ -297,6 +300,9 @@ namespace AppLib
             {
                 progress_ind.Cancel();
                 Toast.MakeText(this, string.Format("网络访问失败({0})，稍后再试。", createMsgRes.ResultCode), ToastLength.Long).Show();
+                System.IO.File.Delete(imgFilePath);
+                System.IO.File.Delete(tnImgFilePath);
+                Finish();
                 return;
             }
 
@@ -306,6 +312,9 @@ namespace AppLib
             {
                 progress_ind.Cancel();
                 Toast.MakeText(this, string.Format("网络访问失败({0})，稍后再试。", createMsgRes.ResultCode), ToastLength.Long).Show();
+                System.IO.File.Delete(imgFilePath);
+                System.IO.File.Delete(tnImgFilePath);
+                Finish();
                 return;
             }
 
@@ -319,6 +328,9 @@ namespace AppLib
             {
                 progress_ind.Cancel();
                 Toast.MakeText(this, string.Format("网络访问失败({0})，稍后再试。", imgMsgInfo.ResultCode), ToastLength.Long).Show();
+                System.IO.File.Delete(imgFilePath);
+                System.IO.File.Delete(tnImgFilePath);
+                Finish();
                 return;
             }
 
@@ -339,8 +351,8 @@ namespace AppLib
 
             await postPic.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-            // The temp files are deleted after the post whether it succeeded or not. The early
-            // returns above leave them on disk.
+            // The temp files are deleted after the post whether it succeeded or not, as on the
+            // early returns above.
             progress_ind.Cancel();
 
             if(System.IO.File.Exists(imgFilePath))

@@ -256,7 +256,7 @@ namespace AppLib
 			base.OnResume();
 
 			// Read on every resume, so the preview size follows the current display.
-			this.baseScreenWidth = this.WindowManager.DefaultDisplay.Height;
+			this.baseScreenWidth = this.WindowManager.DefaultDisplay.Width;
 
 		}
 

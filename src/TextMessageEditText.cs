@@ -57,7 +57,7 @@ namespace AppLib
         {
             var result = base.OnKeyPreIme(keyCode, e);
 
-            if (e.KeyCode == Keycode.Back && this.Parent != null)
+            if (e.KeyCode == Keycode.Back && e.Action == KeyEventActions.Down && this.Parent != null)
             {
                 this.Screen.OnKeypadDown();
             }

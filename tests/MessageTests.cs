@@ -215,6 +215,8 @@ namespace AppLib.Tests
             Assert.True(Host.WaitFor(() => Host.LastDialog != null));
             Assert.NotNull(Host.LastDialog.View.FindViewById<ImageView>(Resource.Id.thumbnail).Bitmap);
             Assert.Equal(2, Directory.GetFiles(screen.TempStoragePath).Length);
+            screen.Stop();
+            screen.Resume();
             Press(DialogButtonType.Positive);
 
             Assert.True(Host.WaitFor(() => screen.IsFinishing));
@@ -276,7 +278,7 @@ namespace AppLib.Tests
         }
 
         [Fact]
-        public void FilePermissionNothingPickedAndTooBig()
+        public void FilePermissionNothingPickedTooBigAndRefused()
         {
             var asked = Open<FileScreen>();
             asked.OnRequestPermissionsResult(FileMessageBase.PERM_READ_EXTERNAL_DATA, new string[0], new[] { Permission.Denied });
@@ -292,6 +294,14 @@ namespace AppLib.Tests
             Press(DialogButtonType.Positive);
             Assert.True(Toasted(AppStrings.TXT_ERROR_FILE_TOO_BIG));
             Assert.Empty(Directory.GetFiles(big.TempStoragePath));
+
+            PxtDroidCore.PlatformUtils.SetStringPreference(App.SETTINGS_FILENAME, App.SETTINGS_KEY_PASSWORD, "wrong");
+            File.WriteAllText(Host.PickedFile, "clip");
+            var refused = Open<FileScreen>();
+            Press(DialogButtonType.Positive);
+            Assert.True(Host.WaitFor(() => refused.IsFinishing));
+            Assert.Contains(string.Format(AppStrings.TXT_NETWORK_ERROR_N_1, 401), Host.Toasts);
+            Assert.Empty(Directory.GetFiles(refused.TempStoragePath));
             Assert.Empty(Sent());
         }
     }

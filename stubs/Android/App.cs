@@ -380,6 +380,9 @@ namespace Android.App
         /// <summary>The host brings the screen back to the front.</summary>
         public void Resume() { OnResume(); }
 
+        /// <summary>The user leaves the app: the screen stops without finishing.</summary>
+        public void Stop() { OnStop(); }
+
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnResume() { }
         protected virtual void OnStop() { }

@@ -25,7 +25,7 @@ namespace Android.App
         public static ConnectivityType? Network = ConnectivityType.Wifi;
         public static BuildVersionCodes SdkInt = BuildVersionCodes.M;
         public static HashSet<string> GrantedPermissions = new HashSet<string>();
-        public static int DisplayHeight = 1280;
+        public static int DisplayWidth = 720;
         public static string PackageName = "org.school.app";
         public static string PickedFile;
 

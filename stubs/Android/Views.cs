@@ -52,7 +52,8 @@ namespace Android.Views
 
     public class KeyEvent : Java.Lang.Object
     {
-        public KeyEvent(KeyEventActions action, Keycode code) { KeyCode = code; }
+        public KeyEvent(KeyEventActions action, Keycode code) { Action = action; KeyCode = code; }
+        public KeyEventActions Action { get; }
         public Keycode KeyCode { get; }
     }
 
@@ -62,7 +63,7 @@ namespace Android.Views
 
     public class Display : Java.Lang.Object
     {
-        public int Height => Host.DisplayHeight;
+        public int Width => Host.DisplayWidth;
     }
 
     public interface IWindowManager { Display DefaultDisplay { get; } }
