@@ -1,7 +1,5 @@
 namespace AppLib
 {
-    using static BSMvswpm5ViDkK6l4s;
-
     using System;
 
     using Android.Util;
@@ -19,7 +17,7 @@ namespace AppLib
 
         public override bool Execute(string action, JSONArray args, CallbackContext callbackContext)
         {
-            if (action == s(0x8bc))
+            if (action == WebPluginStrings.Get(0x8bc))
             {
                 if (fragment != null)
                     fragment.OnLogoutInitiated();

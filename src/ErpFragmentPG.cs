@@ -1,5 +1,4 @@
 using System;
-using BSMvswpm5ViDkK6l4s;
 using Android.App;
 using Android.Content;
 using Org.Apache.Cordova;
@@ -50,7 +49,7 @@ namespace AppLib
         {
             try
             {
-                if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1486))
+                if (p0 == PagePluginStrings.Get(1486))
                 {
                     Task.Run(() =>
                     {
@@ -63,19 +62,19 @@ namespace AppLib
                         }
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1504))
+                else if (p0 == PagePluginStrings.Get(1504))
                 {
                     Task.Run(() =>
                     {
 
                         JSONArray arr = new JSONArray();
-                        arr.Put(PlatformUtils.GetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(7088), ""));
+                        arr.Put(PlatformUtils.GetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(7088), ""));
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
                         p2.SendPluginResult(result);
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1534))
+                else if (p0 == PagePluginStrings.Get(1534))
                 {
                     Task.Run(() =>
                     {
@@ -89,15 +88,15 @@ namespace AppLib
                         }
 
                         JSONArray array = new JSONArray();
-                        array.Put(PlatformUtils.GetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(6486), ""));
-                        array.Put(PlatformUtils.GetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(6506), ""));
+                        array.Put(PlatformUtils.GetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(6486), ""));
+                        array.Put(PlatformUtils.GetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(6506), ""));
                         array.Put(apiEndPoint);
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, array);
                         result.KeepCallback = false;
                         p2.SendPluginResult(result);
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1562))
+                else if (p0 == PagePluginStrings.Get(1562))
                 {
                     Task.Run(() =>
                     {
@@ -106,11 +105,11 @@ namespace AppLib
 
                         // session guid
                         //
-                        array.Put(PlatformUtils.GetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(7110), ""));
+                        array.Put(PlatformUtils.GetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(7110), ""));
 
                         // native platform
                         //
-                        array.Put(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(7130));
+                        array.Put(PagePluginStrings.Get(7130));
 
                         // version
                         //
@@ -124,17 +123,17 @@ namespace AppLib
                         p2.SendPluginResult(result);
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1596))
+                else if (p0 == PagePluginStrings.Get(1596))
                 {
                     Task.Run(() =>
                     {
 
-                        PlatformUtils.SetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(6486), p1.GetString(0));
-                        PlatformUtils.SetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(6506), p1.GetString(1));
+                        PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(6486), p1.GetString(0));
+                        PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(6506), p1.GetString(1));
 
                         try
                         {
-                            PlatformUtils.SetBoolPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2494), true);
+                            PlatformUtils.SetBoolPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(2494), true);
 
                             // start the message sync service
                             //
@@ -146,8 +145,8 @@ namespace AppLib
 
                             if (intent != null)
                             {
-                                intent.PutExtra(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(314), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(7148));
-                                intent.PutExtra(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(3256), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(4076));
+                                intent.PutExtra(PagePluginStrings.Get(314), PagePluginStrings.Get(7148));
+                                intent.PutExtra(PagePluginStrings.Get(3256), PagePluginStrings.Get(4076));
                                 if (m_rootFrag != null)
                                 {
                                     m_rootFrag.RootActivity.StartService(intent);
@@ -167,7 +166,7 @@ namespace AppLib
                         }
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1624))
+                else if (p0 == PagePluginStrings.Get(1624))
                 {
                     Task.Run(() =>
                     {
@@ -183,7 +182,7 @@ namespace AppLib
                         p2.SendPluginResult(result);
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1726))
+                else if (p0 == PagePluginStrings.Get(1726))
                 {
                     if (m_rootFrag != null)
                     {
@@ -198,7 +197,7 @@ namespace AppLib
                         p2.SendPluginResult(result);
                     }
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2044))
+                else if (p0 == PagePluginStrings.Get(2044))
                 {
                     Task.Run(() =>
                     {
@@ -214,7 +213,7 @@ namespace AppLib
                         }
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1796))
+                else if (p0 == PagePluginStrings.Get(1796))
                 {
                     // return result right away.
                     //
@@ -239,7 +238,7 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1830))
+                else if (p0 == PagePluginStrings.Get(1830))
                 {
                     // return result right away.
                     //
@@ -264,7 +263,7 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1870))
+                else if (p0 == PagePluginStrings.Get(1870))
                 {
                     // return result right away.
                     //
@@ -289,7 +288,7 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1890))
+                else if (p0 == PagePluginStrings.Get(1890))
                 {
                     // return result right away.
                     //
@@ -314,7 +313,7 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1924))
+                else if (p0 == PagePluginStrings.Get(1924))
                 {
                     // return result right away.
                     //
@@ -339,7 +338,7 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1974))
+                else if (p0 == PagePluginStrings.Get(1974))
                 {
                     // return result right away.
                     //
@@ -364,7 +363,7 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1758))
+                else if (p0 == PagePluginStrings.Get(1758))
                 {
                     // return result right away.
                     //
@@ -414,14 +413,14 @@ namespace AppLib
                         });
                     }
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2018))
+                else if (p0 == PagePluginStrings.Get(2018))
                 {
                     Task.Run(() =>
                     {
 
                         try
                         {
-                            PlatformUtils.SetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(7158), p1.GetString(0));
+                            PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(7158), p1.GetString(0));
                         }
                         catch (Exception)
                         {
@@ -436,7 +435,7 @@ namespace AppLib
                         }
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1662))
+                else if (p0 == PagePluginStrings.Get(1662))
                 {
                     Task.Run(() =>
                     {
@@ -449,7 +448,7 @@ namespace AppLib
                         }
                     });
                 }
-                else if (p0 == Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1694))
+                else if (p0 == PagePluginStrings.Get(1694))
                 {
                     Task.Run(() =>
                     {

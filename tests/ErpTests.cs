@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using Android.App;
 using Android.Content;
-using BSMvswpm5ViDkK6l4s;
 using Org.Apache.Cordova;
 using Org.Apache.Cordova.Engine;
 using PxtDroidCore;
@@ -38,10 +37,10 @@ namespace AppLib.Tests
         PluginResult Exec(int action, params object[] args)
         {
             var plugins = fragment.FragmentView.FindViewById<SystemWebView>(2).CordovaWebView.PluginManager;
-            return plugins.Exec("FilePickerPlugin", Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(action), "cb", JsonSerializer.Serialize(args)).WaitResult();
+            return plugins.Exec("FilePickerPlugin", PagePluginStrings.Get(action), "cb", JsonSerializer.Serialize(args)).WaitResult();
         }
 
-        static string Pref(int name) { return PlatformUtils.GetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(name), ""); }
+        static string Pref(int name) { return PlatformUtils.GetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(name), ""); }
 
         static string B64(string text) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(text)); }
 
@@ -52,19 +51,19 @@ namespace AppLib.Tests
             Assert.Equal("[]", Exec(1596, "session-guid", "platform-token").Message);
             Assert.True(Host.WaitIdle());
             Assert.Equal(1, host.Dal.Database.Table<Post>().Count());
-            Assert.True(PlatformUtils.GetBoolPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2494), false));
+            Assert.True(PlatformUtils.GetBoolPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(2494), false));
 
             var values = JsonSerializer.Deserialize<string[]>(Exec(1534).Message);
             Assert.Equal(new[] { "session-guid", "platform-token", host.State.ApiUrl }, values);
 
             Exec(2018, "stored");
             Assert.Equal("stored", Pref(7158));
-            PlatformUtils.SetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(7088), "read me");
+            PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(7088), "read me");
             Assert.Equal("[\"read me\"]", Exec(1504).Message);
-            PlatformUtils.SetStringPreference(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(2448), Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(7110), "sid");
+            PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(7110), "sid");
             var session = JsonDocument.Parse(Exec(1562).Message).RootElement;
             Assert.Equal("sid", session[0].GetString());
-            Assert.Equal(Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(7130), session[1].GetString());
+            Assert.Equal(PagePluginStrings.Get(7130), session[1].GetString());
             Assert.Equal(7, session[2].GetInt32());
         }
 
@@ -72,7 +71,7 @@ namespace AppLib.Tests
         public void TrackingPageIdAndExit()
         {
             Assert.Equal("page-9", Exec(1624).Message);
-            fragment.FragmentView.FindViewById<SystemWebView>(2).CordovaWebView.PluginManager.Exec("FilePickerPlugin", Yt7Jqxx2Q9918FeAVu.Rr4y1jB5kA(1486), "cb", "[]");
+            fragment.FragmentView.FindViewById<SystemWebView>(2).CordovaWebView.PluginManager.Exec("FilePickerPlugin", PagePluginStrings.Get(1486), "cb", "[]");
             Assert.True(Host.WaitFor(() => fragment.Exited));
         }
 

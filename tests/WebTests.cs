@@ -71,7 +71,7 @@ namespace AppLib.Tests
 
             view.CordovaWebView.PluginManager.Exec("Whitelist", "other", "1", "[]");
             Assert.Equal(0, fragment.LogoutCount);
-            view.CordovaWebView.PluginManager.Exec("Whitelist", BSMvswpm5ViDkK6l4s.s(0x8bc), "2", "[]");
+            view.CordovaWebView.PluginManager.Exec("Whitelist", WebPluginStrings.Get(0x8bc), "2", "[]");
             Assert.Equal(1, fragment.LogoutCount);
         }
 
