@@ -154,20 +154,20 @@ namespace AppLib
 
         public void Initialize(View view, int resId, OnHomePageLoaded delOnContentLoaded)
         {
-            ConfigXmlParser p = new ConfigXmlParser();
-            p.Parse(Android.App.Application.Context);
-            p.PluginEntries.Add(new PluginEntry("FilePickerPlugin", new ErpFragmentPG(this)));
+            ConfigXmlParser parser = new ConfigXmlParser();
+            parser.Parse(Android.App.Application.Context);
+            parser.PluginEntries.Add(new PluginEntry("FilePickerPlugin", new ErpFragmentPG(this)));
 
             m_systemWebView = FragmentView.FindViewById<SystemWebView>(resId);
             m_systemWebView.Visibility = Android.Views.ViewStates.Invisible;
 
-            SystemWebViewEngine e = new SystemWebViewEngine(m_systemWebView);
-            m_cordovaWebView = new CordovaWebViewImpl(e as ICordovaWebViewEngine);
+            SystemWebViewEngine engine = new SystemWebViewEngine(m_systemWebView);
+            m_cordovaWebView = new CordovaWebViewImpl(engine);
 
-            m_webViewClient = new CachedIndexWebViewClient(this as ErpAppWebFragment, e as SystemWebViewEngine, PackVersion, HomePageName, delOnContentLoaded);
+            m_webViewClient = new CachedIndexWebViewClient(this, engine, PackVersion, HomePageName, delOnContentLoaded);
             m_systemWebView.SetWebViewClient(m_webViewClient);
 
-            m_cordovaWebView.Init(m_cordovaInterface as ICordovaInterface, p.PluginEntries, p.Preferences);
+            m_cordovaWebView.Init(m_cordovaInterface, parser.PluginEntries, parser.Preferences);
 
             m_cordovaWebView.ClearCache();
         }
@@ -594,13 +594,13 @@ namespace AppLib
                 {
                     try
                     {
-                        Action action2 = () =>
+                        Action action = () =>
                         {
                             Directory.Delete(dataLandingPath, true);
                             Directory.CreateDirectory(dataLandingPath);
                         };
 
-                        await Task.Run(action2);
+                        await Task.Run(action);
                     }
                     catch(Exception ex)
                     {
@@ -618,9 +618,9 @@ namespace AppLib
                 {
                     try
                     {
-                        JSONArray messageData2 = new JSONArray();
+                        JSONArray array = new JSONArray();
 
-                        PluginResult result = new PluginResult(PluginResult.Status.Ok, messageData2);
+                        PluginResult result = new PluginResult(PluginResult.Status.Ok, array);
                         result.KeepCallback = false;
                         cb.SendPluginResult(result);
                         cb = null;
@@ -678,63 +678,63 @@ namespace AppLib
         {
             byte[] salt = new byte[8];
 
-            Level0(ref salt);
+            SetSaltByte0(ref salt);
 
             return salt;
         }
 
-        private void Level0(ref byte[] salt)
+        private void SetSaltByte0(ref byte[] salt)
         {
             salt[0] = byte.Parse("0");
 
-            Level1(ref salt);
+            SetSaltByte1(ref salt);
         }
 
-        private void Level1(ref byte[] salt)
+        private void SetSaltByte1(ref byte[] salt)
         {
             salt[1] = byte.Parse("0");
 
-            Level2(ref salt);
+            SetSaltByte2(ref salt);
         }
 
-        private void Level2(ref byte[] salt)
+        private void SetSaltByte2(ref byte[] salt)
         {
             salt[2] = byte.Parse("0");
 
-            Level3(ref salt);
+            SetSaltByte3(ref salt);
         }
 
-        private void Level3(ref byte[] salt)
+        private void SetSaltByte3(ref byte[] salt)
         {
             salt[3] = byte.Parse("0");
 
-            Level4(ref salt);
+            SetSaltByte4(ref salt);
         }
 
-        private void Level4(ref byte[] salt)
+        private void SetSaltByte4(ref byte[] salt)
         {
             salt[4] = byte.Parse("0");
 
-            Level5(ref salt);
+            SetSaltByte5(ref salt);
         }
 
-        private void Level5(ref byte[] salt)
+        private void SetSaltByte5(ref byte[] salt)
         {
             salt[5] = byte.Parse("0");
 
-            Level6(ref salt);
+            SetSaltByte6(ref salt);
         }
 
-        private void Level6(ref byte[] salt)
+        private void SetSaltByte6(ref byte[] salt)
         {
             salt[6] = byte.Parse("0");
 
-            Level7(ref salt);
+            SetSaltByte7(ref salt);
         }
 
-        private void Level7(ref byte[] Data)
+        private void SetSaltByte7(ref byte[] salt)
         {
-            Data[7] = byte.Parse("0");
+            salt[7] = byte.Parse("0");
         }
 
         private byte[] Encrypt256(byte[] DataToEncrypt, byte[] Passphrase)

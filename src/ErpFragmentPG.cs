@@ -41,15 +41,15 @@ namespace AppLib
         /// <summary>
         /// Executes the request.
         /// </summary>
-        /// <param name="p0">The action to execute.</param>
-        /// <param name="p1">The arguments of the action.</param>
-        /// <param name="p2">The callback context used when calling back into JavaScript.</param>
+        /// <param name="action">The action to execute.</param>
+        /// <param name="args">The arguments of the action.</param>
+        /// <param name="callbackContext">The callback context used when calling back into JavaScript.</param>
         /// <returns>Always true.</returns>
-        public override bool Execute(string p0, JSONArray p1, CallbackContext p2)
+        public override bool Execute(string action, JSONArray args, CallbackContext callbackContext)
         {
             try
             {
-                if (p0 == PagePluginStrings.Get(1486))
+                if (action == PagePluginStrings.Get(1486))
                 {
                     Task.Run(() =>
                     {
@@ -62,7 +62,7 @@ namespace AppLib
                         }
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1504))
+                else if (action == PagePluginStrings.Get(1504))
                 {
                     Task.Run(() =>
                     {
@@ -71,10 +71,10 @@ namespace AppLib
                         arr.Put(PlatformUtils.GetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(7088), ""));
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1534))
+                else if (action == PagePluginStrings.Get(1534))
                 {
                     Task.Run(() =>
                     {
@@ -93,10 +93,10 @@ namespace AppLib
                         array.Put(apiEndPoint);
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, array);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1562))
+                else if (action == PagePluginStrings.Get(1562))
                 {
                     Task.Run(() =>
                     {
@@ -120,16 +120,16 @@ namespace AppLib
 
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, array);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1596))
+                else if (action == PagePluginStrings.Get(1596))
                 {
                     Task.Run(() =>
                     {
 
-                        PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(6486), p1.GetString(0));
-                        PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(6506), p1.GetString(1));
+                        PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(6486), args.GetString(0));
+                        PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(6506), args.GetString(1));
 
                         try
                         {
@@ -157,16 +157,16 @@ namespace AppLib
                         {
                         }
 
-                        if (p2 != null)
+                        if (callbackContext != null)
                         {
                             JSONArray array = new JSONArray();
                             PluginResult result = new PluginResult(PluginResult.Status.Ok, array);
                             result.KeepCallback = false;
-                            p2.SendPluginResult(result);
+                            callbackContext.SendPluginResult(result);
                         }
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1624))
+                else if (action == PagePluginStrings.Get(1624))
                 {
                     Task.Run(() =>
                     {
@@ -179,25 +179,25 @@ namespace AppLib
 
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, trackingPageId);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1726))
+                else if (action == PagePluginStrings.Get(1726))
                 {
                     if (m_rootFrag != null)
                     {
                         m_rootFrag.OpenAppInPlayStore();
                     }
 
-                    if (p2 != null)
+                    if (callbackContext != null)
                     {
                         JSONArray arr = new JSONArray();
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     }
                 }
-                else if (p0 == PagePluginStrings.Get(2044))
+                else if (action == PagePluginStrings.Get(2044))
                 {
                     Task.Run(() =>
                     {
@@ -207,27 +207,27 @@ namespace AppLib
                             m_rootFrag.RootActivity.RunOnUiThread(() =>
                             {
 
-                                m_rootFrag.InitDeleteCache(p2);
+                                m_rootFrag.InitDeleteCache(callbackContext);
 
                             });
                         }
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1796))
+                else if (action == PagePluginStrings.Get(1796))
                 {
                     // return result right away.
                     //
-                    if (p2 != null)
+                    if (callbackContext != null)
                     {
                         JSONArray arr = new JSONArray();
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     }
 
                     if (m_rootFrag != null)
                     {
-                        string base64Url = p1.GetString(0);
+                        string base64Url = args.GetString(0);
                         if (!string.IsNullOrEmpty(base64Url))
                         {
                             m_rootFrag.RootActivity.RunOnUiThread(() =>
@@ -238,21 +238,21 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == PagePluginStrings.Get(1830))
+                else if (action == PagePluginStrings.Get(1830))
                 {
                     // return result right away.
                     //
-                    if (p2 != null)
+                    if (callbackContext != null)
                     {
                         JSONArray arr = new JSONArray();
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     }
 
                     if (m_rootFrag != null)
                     {
-                        string base64Url = p1.GetString(0);
+                        string base64Url = args.GetString(0);
                         if (!string.IsNullOrEmpty(base64Url))
                         {
                             m_rootFrag.RootActivity.RunOnUiThread(() =>
@@ -263,46 +263,46 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == PagePluginStrings.Get(1870))
+                else if (action == PagePluginStrings.Get(1870))
                 {
                     // return result right away.
                     //
-                    if (p2 != null)
+                    if (callbackContext != null)
                     {
                         JSONArray arr = new JSONArray();
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     }
 
                     if (m_rootFrag != null)
                     {
-                        string base64Url = p1.GetString(0);
-                        if (!string.IsNullOrEmpty(base64Url))
+                        string base64Text = args.GetString(0);
+                        if (!string.IsNullOrEmpty(base64Text))
                         {
                             m_rootFrag.RootActivity.RunOnUiThread(() =>
                             {
 
-                                m_rootFrag.ShareText(base64Url);
+                                m_rootFrag.ShareText(base64Text);
                             });
                         }
                     }
                 }
-                else if (p0 == PagePluginStrings.Get(1890))
+                else if (action == PagePluginStrings.Get(1890))
                 {
                     // return result right away.
                     //
-                    if (p2 != null)
+                    if (callbackContext != null)
                     {
                         JSONArray arr = new JSONArray();
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     }
 
                     if (m_rootFrag != null)
                     {
-                        string base64Text = p1.GetString(0);
+                        string base64Text = args.GetString(0);
                         if (!string.IsNullOrEmpty(base64Text))
                         {
                             m_rootFrag.RootActivity.RunOnUiThread(() =>
@@ -313,21 +313,21 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == PagePluginStrings.Get(1924))
+                else if (action == PagePluginStrings.Get(1924))
                 {
                     // return result right away.
                     //
-                    if (p2 != null)
+                    if (callbackContext != null)
                     {
                         JSONArray arr = new JSONArray();
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     }
 
                     if (m_rootFrag != null)
                     {
-                        string base64Text = p1.GetString(0);
+                        string base64Text = args.GetString(0);
                         if (!string.IsNullOrEmpty(base64Text))
                         {
                             m_rootFrag.RootActivity.RunOnUiThread(() =>
@@ -338,21 +338,21 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == PagePluginStrings.Get(1974))
+                else if (action == PagePluginStrings.Get(1974))
                 {
                     // return result right away.
                     //
-                    if (p2 != null)
+                    if (callbackContext != null)
                     {
                         JSONArray arr = new JSONArray();
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     }
 
                     if (m_rootFrag != null)
                     {
-                        string base64Text = p1.GetString(0);
+                        string base64Text = args.GetString(0);
                         if (!string.IsNullOrEmpty(base64Text))
                         {
                             m_rootFrag.RootActivity.RunOnUiThread(() =>
@@ -363,16 +363,16 @@ namespace AppLib
                         }
                     }
                 }
-                else if (p0 == PagePluginStrings.Get(1758))
+                else if (action == PagePluginStrings.Get(1758))
                 {
                     // return result right away.
                     //
-                    if (p2 != null)
+                    if (callbackContext != null)
                     {
                         JSONArray arr = new JSONArray();
                         PluginResult result = new PluginResult(PluginResult.Status.Ok, arr);
                         result.KeepCallback = false;
-                        p2.SendPluginResult(result);
+                        callbackContext.SendPluginResult(result);
                     }
 
                     if (m_rootFrag != null)
@@ -382,81 +382,81 @@ namespace AppLib
 
                             // assume length was checked by caller
                             //
-                            if (p1.Length() == 3)
+                            if (args.Length() == 3)
                             {                              
-                                m_rootFrag.OpenLocalResource(p1.GetString(0), p1.GetString(1), p1.GetString(2), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
+                                m_rootFrag.OpenLocalResource(args.GetString(0), args.GetString(1), args.GetString(2), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
                             }
-                            else if (p1.Length() == 4)
+                            else if (args.Length() == 4)
                             {
-                                m_rootFrag.OpenLocalResource(p1.GetString(0), p1.GetString(1), p1.GetString(2), p1.GetString(3), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
+                                m_rootFrag.OpenLocalResource(args.GetString(0), args.GetString(1), args.GetString(2), args.GetString(3), string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
                             }
-                            else if (p1.Length() == 5)
+                            else if (args.Length() == 5)
                             {
-                                m_rootFrag.OpenLocalResource(p1.GetString(0), p1.GetString(1), p1.GetString(2), p1.GetString(3), p1.GetString(4), string.Empty, string.Empty, string.Empty, string.Empty);
+                                m_rootFrag.OpenLocalResource(args.GetString(0), args.GetString(1), args.GetString(2), args.GetString(3), args.GetString(4), string.Empty, string.Empty, string.Empty, string.Empty);
                             }
-                            else if (p1.Length() == 6)
+                            else if (args.Length() == 6)
                             {
-                                m_rootFrag.OpenLocalResource(p1.GetString(0), p1.GetString(1), p1.GetString(2), p1.GetString(3), p1.GetString(4), p1.GetString(5), string.Empty, string.Empty, string.Empty);
+                                m_rootFrag.OpenLocalResource(args.GetString(0), args.GetString(1), args.GetString(2), args.GetString(3), args.GetString(4), args.GetString(5), string.Empty, string.Empty, string.Empty);
                             }
-                            else if (p1.Length() == 7)
+                            else if (args.Length() == 7)
                             {
-                                m_rootFrag.OpenLocalResource(p1.GetString(0), p1.GetString(1), p1.GetString(2), p1.GetString(3), p1.GetString(4), p1.GetString(5), p1.GetString(6), string.Empty, string.Empty);
+                                m_rootFrag.OpenLocalResource(args.GetString(0), args.GetString(1), args.GetString(2), args.GetString(3), args.GetString(4), args.GetString(5), args.GetString(6), string.Empty, string.Empty);
                             }
-                            else if (p1.Length() == 8)
+                            else if (args.Length() == 8)
                             {
-                                m_rootFrag.OpenLocalResource(p1.GetString(0), p1.GetString(1), p1.GetString(2), p1.GetString(3), p1.GetString(4), p1.GetString(5), p1.GetString(6), p1.GetString(7), string.Empty);
+                                m_rootFrag.OpenLocalResource(args.GetString(0), args.GetString(1), args.GetString(2), args.GetString(3), args.GetString(4), args.GetString(5), args.GetString(6), args.GetString(7), string.Empty);
                             }
-                            else if (p1.Length() == 9)
+                            else if (args.Length() == 9)
                             {
-                                m_rootFrag.OpenLocalResource(p1.GetString(0), p1.GetString(1), p1.GetString(2), p1.GetString(3), p1.GetString(4), p1.GetString(5), p1.GetString(6), p1.GetString(7), p1.GetString(8));
+                                m_rootFrag.OpenLocalResource(args.GetString(0), args.GetString(1), args.GetString(2), args.GetString(3), args.GetString(4), args.GetString(5), args.GetString(6), args.GetString(7), args.GetString(8));
                             }
                         });
                     }
                 }
-                else if (p0 == PagePluginStrings.Get(2018))
+                else if (action == PagePluginStrings.Get(2018))
                 {
                     Task.Run(() =>
                     {
 
                         try
                         {
-                            PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(7158), p1.GetString(0));
+                            PlatformUtils.SetStringPreference(PagePluginStrings.Get(2448), PagePluginStrings.Get(7158), args.GetString(0));
                         }
                         catch (Exception)
                         {
                         }
 
-                        if (p2 != null)
+                        if (callbackContext != null)
                         {
                             JSONArray array = new JSONArray();
                             PluginResult result = new PluginResult(PluginResult.Status.Ok, array);
                             result.KeepCallback = false;
-                            p2.SendPluginResult(result);
+                            callbackContext.SendPluginResult(result);
                         }
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1662))
+                else if (action == PagePluginStrings.Get(1662))
                 {
                     Task.Run(() =>
                     {
                         if (m_rootFrag != null)
                         {
-                            string key = p1.GetString(0);
-                            string json = p1.GetString(1);
-                            string ignoreFilePath = p1.GetString(2);
-                            m_rootFrag.SetLocalData(key, json, ignoreFilePath, p2);
+                            string container = args.GetString(0);
+                            string dataName = args.GetString(1);
+                            string content = args.GetString(2);
+                            m_rootFrag.SetLocalData(container, dataName, content, callbackContext);
                         }
                     });
                 }
-                else if (p0 == PagePluginStrings.Get(1694))
+                else if (action == PagePluginStrings.Get(1694))
                 {
                     Task.Run(() =>
                     {
                         if (m_rootFrag != null)
                         {
-                            string key = p1.GetString(0);
-                            string ignoreFilePath = p1.GetString(1);
-                            m_rootFrag.GetLocalData(key, ignoreFilePath, p2);
+                            string container = args.GetString(0);
+                            string dataName = args.GetString(1);
+                            m_rootFrag.GetLocalData(container, dataName, callbackContext);
                         }
                     });
                 }
@@ -474,11 +474,11 @@ namespace AppLib
         /// <summary>
         /// Determines if the Plugin wants to navigate anywhere.
         /// </summary>
-        /// <param name="p0">The url being requested for navigation.</param>
+        /// <param name="url">The url being requested for navigation.</param>
         /// <returns>True for the app's own pages; otherwise null, so Cordova's default decides.</returns>
-        public override Java.Lang.Boolean ShouldAllowNavigation(string p0)
+        public override Java.Lang.Boolean ShouldAllowNavigation(string url)
         {
-            return IsAppContent(p0) ? new Java.Lang.Boolean(true) : null;
+            return IsAppContent(url) ? new Java.Lang.Boolean(true) : null;
         }
 
         #endregion
@@ -488,11 +488,11 @@ namespace AppLib
         /// <summary>
         /// Determines if the Plugin wants to handle a particular URL.
         /// </summary>
-        /// <param name="p0">The URL being requested.</param>
+        /// <param name="url">The URL being requested.</param>
         /// <returns>True for the app's own content; otherwise null, so Cordova's default decides.</returns>
-        public override Java.Lang.Boolean ShouldAllowRequest(string p0)
+        public override Java.Lang.Boolean ShouldAllowRequest(string url)
         {
-            return IsAppContent(p0) ? new Java.Lang.Boolean(true) : null;
+            return IsAppContent(url) ? new Java.Lang.Boolean(true) : null;
         }
 
         #endregion
@@ -502,11 +502,11 @@ namespace AppLib
         /// <summary>
         /// Determines if the Plugin wants to open the given URL externally.
         /// </summary>
-        /// <param name="p0">The URL being requested.</param>
+        /// <param name="url">The URL being requested.</param>
         /// <returns>True for web addresses; otherwise null, so Cordova's default decides.</returns>
-        public override Java.Lang.Boolean ShouldOpenExternalUrl(string p0)
+        public override Java.Lang.Boolean ShouldOpenExternalUrl(string url)
         {
-            bool web = p0 != null && (p0.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || p0.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
+            bool web = url != null && (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
             return web ? new Java.Lang.Boolean(true) : null;
         }
 
