@@ -26,9 +26,9 @@ namespace AppLib
             return index;
         }
 
-        public void SetIndex(int e)
+        public void SetIndex(int value)
         {
-            index = e;
+            index = value;
         }
 
         public string GetTitle()
@@ -36,9 +36,9 @@ namespace AppLib
             return title;
         }
 
-        public void SetTitle(string e)
+        public void SetTitle(string value)
         {
-            title = e;
+            title = value;
         }
 
         public int GetKind()
@@ -46,9 +46,9 @@ namespace AppLib
             return kind;
         }
 
-        public void SetKind(int e)
+        public void SetKind(int value)
         {
-            kind = e;
+            kind = value;
         }
 
         public int GetLeft()
@@ -56,9 +56,9 @@ namespace AppLib
             return left;
         }
 
-        public void SetLeft(int e)
+        public void SetLeft(int value)
         {
-            left = e;
+            left = value;
         }
 
         public int GetTop()
@@ -66,9 +66,9 @@ namespace AppLib
             return top;
         }
 
-        public void SetTop(int e)
+        public void SetTop(int value)
         {
-            top = e;
+            top = value;
         }
 
         public int GetWidth()
@@ -76,9 +76,9 @@ namespace AppLib
             return width;
         }
 
-        public void SetWidth(int e)
+        public void SetWidth(int value)
         {
-            width = e;
+            width = value;
         }
 
         public int GetHeight()
@@ -86,9 +86,9 @@ namespace AppLib
             return height;
         }
 
-        public void SetHeight(int e)
+        public void SetHeight(int value)
         {
-            height = e;
+            height = value;
         }
 
         public Color GetFirstColor()
@@ -96,9 +96,9 @@ namespace AppLib
             return firstColor;
         }
 
-        public void SetFirstColor(Color e)
+        public void SetFirstColor(Color value)
         {
-            firstColor = e;
+            firstColor = value;
         }
 
         public Color GetSecondColor()
@@ -106,9 +106,9 @@ namespace AppLib
             return secondColor;
         }
 
-        public void SetSecondColor(Color e)
+        public void SetSecondColor(Color value)
         {
-            secondColor = e;
+            secondColor = value;
         }
 
         /// <summary>

@@ -24,9 +24,9 @@ namespace AppLib
             return renderingMode;
         }
 
-        public void SetRenderingMode(int e)
+        public void SetRenderingMode(int value)
         {
-            renderingMode = e;
+            renderingMode = value;
         }
 
         public string GetDisplayText()
@@ -34,9 +34,9 @@ namespace AppLib
             return displayText;
         }
 
-        public void SetDisplayText(string e)
+        public void SetDisplayText(string value)
         {
-            displayText = e;
+            displayText = value;
         }
 
         public Color GetFontColor()
@@ -44,9 +44,9 @@ namespace AppLib
             return fontColor;
         }
 
-        public void SetFontColor(Color e)
+        public void SetFontColor(Color value)
         {
-            fontColor = e;
+            fontColor = value;
         }
 
         public Color GetBackgroundColor()
@@ -54,9 +54,9 @@ namespace AppLib
             return backgroundColor;
         }
 
-        public void SetBackgroundColor(Color e)
+        public void SetBackgroundColor(Color value)
         {
-            backgroundColor = e;
+            backgroundColor = value;
         }
 
         public int GetThinBackgroundDrawable()
@@ -64,29 +64,29 @@ namespace AppLib
             return thinBackgroundDrawable;
         }
 
-        public void SetThinBackgroundDrawable(int e)
+        public void SetThinBackgroundDrawable(int value)
         {
-            thinBackgroundDrawable = e;
+            thinBackgroundDrawable = value;
         }
 
-        public void SetLeftMargin(int e)
+        public void SetLeftMargin(int value)
         {
-            leftMargin = e;
+            leftMargin = value;
         }
 
-        public void SetTopMargin(int e)
+        public void SetTopMargin(int value)
         {
-            topMargin = e;
+            topMargin = value;
         }
 
-        public void SetRightMargin(int e)
+        public void SetRightMargin(int value)
         {
-            rightMargin = e;
+            rightMargin = value;
         }
 
-        public void SetBottomMargin(int e)
+        public void SetBottomMargin(int value)
         {
-            bottomMargin = e;
+            bottomMargin = value;
         }
 
         /// <summary>
