@@ -142,8 +142,6 @@ namespace AppLib
                     System.IO.Path.Combine(TempStoragePath, System.IO.Path.GetFileName(fileName));
                 System.IO.File.WriteAllBytes(dstFilePath, file.DataArray);
                 // Popup confirmation
-
-                var ThisActivity = this;
                 ConfirmSendDialog = new SimpleAlertDialog(this, -1, -1,
                     this.MsgCaption +
                     AppStrings.TXT_CONFIRM_SEND_FILE_HEADER +
@@ -152,7 +150,7 @@ namespace AppLib
                     AppStrings.TXT_OK,
                     (sender, e) =>
                     {
-                        SendFile(ThisActivity, fileName, dstFilePath);
+                        SendFile(this, fileName, dstFilePath);
                         ConfirmSendDialog = null;
                     });
                 ConfirmSendDialog.SetNegativeButton(

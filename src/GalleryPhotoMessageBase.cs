@@ -166,7 +166,6 @@ namespace AppLib
 
                             if(ext == ".jpg" || ext == ".png" || ext == ".jpeg" || ext == ".bmp")
                             {
-                                var ThisActivity = this;
                                 var dstImgFilePath = "";
                                 var dstImgFileName = "";
                                 var dstTnImgFilePath = "";
@@ -178,7 +177,7 @@ namespace AppLib
                                 // always share a prefix.
                                 var timeStamp = DateTime.UtcNow.ToString("yyyyMMdd_hhmmssfff");
                                 dstImgFileName = timeStamp + ext;
-                                dstImgFilePath = System.IO.Path.Combine(ThisActivity.TempStoragePath, dstImgFileName);
+                                dstImgFilePath = System.IO.Path.Combine(TempStoragePath, dstImgFileName);
 
                                 // The picked file is copied to app temp storage, so compression
                                 // and later deletion work on the copy and not on the user's file.
@@ -196,7 +195,7 @@ namespace AppLib
                                 });
 
                                 var tn_name = timeStamp + "_tn" + ext;
-                                dstTnImgFilePath = System.IO.Path.Combine(ThisActivity.TempStoragePath, tn_name);
+                                dstTnImgFilePath = System.IO.Path.Combine(TempStoragePath, tn_name);
 
                                 // The thumbnail is decoded from the already compressed copy. If
                                 // decoding returns null, no thumbnail file is written, and the
@@ -220,7 +219,7 @@ namespace AppLib
                                         // The bitmap is disposed right after posting starts.
                                         // CreateMsgResAndPost is async void and reads only the
                                         // file paths, not the bitmap.
-                                        CreateMsgResAndPost(ThisActivity, dstImgFileName, dstImgFilePath, dstTnImgFilePath);
+                                        CreateMsgResAndPost(this, dstImgFileName, dstImgFilePath, dstTnImgFilePath);
                                         tnBmp?.Dispose();
                                         this._simpleAlert = null;
                                     });

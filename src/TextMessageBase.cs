@@ -182,18 +182,18 @@ namespace AppLib
 
 			// The extra is Base64 UTF-8 text that becomes a prefix on every message; bad input is
 			// swallowed and leaves the prefix empty.
-			string api = Intent.GetStringExtra(AppLibStr.GetString(AppLibStrResId.ext_path));
+			string base64Text = Intent.GetStringExtra(AppLibStr.GetString(AppLibStrResId.ext_path));
 
-			if (string.IsNullOrEmpty(api))
+			if (string.IsNullOrEmpty(base64Text))
 			{
-				api = "";
+				base64Text = "";
 			}
 
-			if (!String.IsNullOrEmpty(api))
+			if (!String.IsNullOrEmpty(base64Text))
 			{
 				try
 				{
-					watermarkText = Encoding.UTF8.GetString(Convert.FromBase64String(api));
+					watermarkText = Encoding.UTF8.GetString(Convert.FromBase64String(base64Text));
 				}
 				catch (Exception)
 				{
@@ -586,20 +586,20 @@ namespace AppLib
 			PxtDroidCore.Application appStart = (PxtDroidCore.Application)Application;
 			ApplicationState appState = appStart.MainAppState;
 
-			PxtDroidCore.ProgressIndicator msgBuilder = new PxtDroidCore.ProgressIndicator(this, 1, false, false, true, null);
-			msgBuilder.Show("Initializing Messaging Service...");
+			PxtDroidCore.ProgressIndicator progress = new PxtDroidCore.ProgressIndicator(this, 1, false, false, true, null);
+			progress.Show("Initializing Messaging Service...");
 
 			InitPublicMsg initPublicMsg = new InitPublicMsg(appState.ApiUrl, appState.AppInternalVersion);
 			await initPublicMsg.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
 			if (initPublicMsg.ResultCode != 200)
 			{
-				msgBuilder.Cancel();
+				progress.Cancel();
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", initPublicMsg.ResultCode), ToastLength.Long).Show();
 				return false;
 			}
 
-			msgBuilder.ResetMessage("Uploading Message...");
+			progress.ResetMessage("Uploading Message...");
 
 
 			string tmpSessionString = string.Format(Consts.SessionKey, initPublicMsg.Out.sessionkey);
@@ -611,19 +611,19 @@ namespace AppLib
 			// UploadImageFile.
 			sendPublicMsg.In.msgType = "2";
 
-			string s = EtMessage.Text;
+			string msg = EtMessage.Text;
 
 			if (!string.IsNullOrEmpty(watermarkText))
 			{
-				s = watermarkText + s;
+				msg = watermarkText + msg;
 			}
 
 			// The text is sent as UTF-8 bytes in Base64, so any characters survive the transport.
-			sendPublicMsg.In.msgTextB64 = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+			sendPublicMsg.In.msgTextB64 = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(msg));
 
 			await sendPublicMsg.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-			msgBuilder.Cancel();
+			progress.Cancel();
 
 
 			if (sendPublicMsg.ResultCode != 200)
@@ -643,22 +643,22 @@ namespace AppLib
 
 		bool CreateTipTileImageWithText(string imagePath, string text, bool isWatermarked, TipTileTheme theme)
 		{
-			int tInt = text.Length;
+			int textLength = text.Length;
 
 			// Counts the "\n" line breaks; each break adds 1 to the count.
-			int numOfEntries = text.Length - text.Replace("\n", string.Empty).Length;
+			int numOfLineBreaks = text.Length - text.Replace("\n", string.Empty).Length;
 
 			int txtWidth = 400;
 			int txtSize = 40;
 
-			if (tInt > 100 || numOfEntries > 5) { txtWidth += 100; txtSize -= 4; }
-			if (tInt > 200 || numOfEntries > 10) { txtWidth += 100; txtSize -= 4; }
+			if (textLength > 100 || numOfLineBreaks > 5) { txtWidth += 100; txtSize -= 4; }
+			if (textLength > 200 || numOfLineBreaks > 10) { txtWidth += 100; txtSize -= 4; }
 			// Text size and bitmap width step together: each threshold passed, by characters or by
 			// line breaks, adds 100 px of width and takes 4 from the size. For example, 250
 			// characters on 3 lines passes two thresholds, giving 600 px width and text size 32;
 			// anything past 400 characters or 20 breaks reaches the maximum of 800 px and size 24.
-			if (tInt > 300 || numOfEntries > 15) { txtWidth += 100; txtSize -= 4; }
-			if (tInt > 400 || numOfEntries > 20) { txtWidth += 100; txtSize -= 4; }
+			if (textLength > 300 || numOfLineBreaks > 15) { txtWidth += 100; txtSize -= 4; }
+			if (textLength > 400 || numOfLineBreaks > 20) { txtWidth += 100; txtSize -= 4; }
 
 			bool statusOk = false;
 
@@ -791,8 +791,8 @@ namespace AppLib
 			PxtDroidCore.Application appStart = (PxtDroidCore.Application)Application;
 			ApplicationState appState = appStart.MainAppState;
 
-			PxtDroidCore.ProgressIndicator msgBuilder = new PxtDroidCore.ProgressIndicator(this, 1, false, false, true, null);
-			msgBuilder.Show("Preparing Message...");
+			PxtDroidCore.ProgressIndicator progress = new PxtDroidCore.ProgressIndicator(this, 1, false, false, true, null);
+			progress.Show("Preparing Message...");
 
 			CreateMsgResource createMsgResource = new CreateMsgResource(appState.ApiUrl, appState.AppInternalVersion);
 
@@ -805,7 +805,7 @@ namespace AppLib
 
 			if (createMsgResource.ResultCode != 200)
 			{
-				msgBuilder.Cancel();
+				progress.Cancel();
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", createMsgResource.ResultCode), ToastLength.Long).Show();
 				return false;
 			}
@@ -814,26 +814,26 @@ namespace AppLib
 			// below needs that name as msgResId.
 			if (string.IsNullOrEmpty(createMsgResource.Out.postresname))
 			{
-				msgBuilder.Cancel();
+				progress.Cancel();
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", createMsgResource.ResultCode), ToastLength.Long).Show();
 				return false;
 			}
 
 			// The order is fixed: upload the resource, then open a session, then send the message
 			// that refers to the resource.
-			msgBuilder.ResetMessage("Initializing Messaging Service...");
+			progress.ResetMessage("Initializing Messaging Service...");
 
 			InitPublicMsg initPublicMsg = new InitPublicMsg(appState.ApiUrl, appState.AppInternalVersion);
 			await initPublicMsg.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
 			if (initPublicMsg.ResultCode != 200)
 			{
-				msgBuilder.Cancel();
+				progress.Cancel();
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", initPublicMsg.ResultCode), ToastLength.Long).Show();
 				return false;
 			}
 
-			msgBuilder.ResetMessage("Uploading Message...");
+			progress.ResetMessage("Uploading Message...");
 
 
 			string tmpSessionString = string.Format(Consts.SessionKey, initPublicMsg.Out.sessionkey);
@@ -851,7 +851,7 @@ namespace AppLib
 
 			await sendPublicMsg.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-			msgBuilder.Cancel();
+			progress.Cancel();
 
 			if (sendPublicMsg.ResultCode != 200)
 			{
@@ -1101,12 +1101,12 @@ namespace AppLib
 			textGravity = "left";
 
 
-			((ImageView)BtnTextLeft).SetColorFilter(this.BtnColor);
+			BtnTextLeft.SetColorFilter(this.BtnColor);
 
-			((ImageView)BtnTextCenter).SetColorFilter(null);
+			BtnTextCenter.SetColorFilter(null);
 
 
-			((ImageView)BtnTextRight).SetColorFilter(null);
+			BtnTextRight.SetColorFilter(null);
 
 			if (!(await ShowProgressAsync()))
 			{
@@ -1120,9 +1120,9 @@ namespace AppLib
 			textGravity = "center_horizontal";
 
 
-			((ImageView)BtnTextCenter).SetColorFilter(this.BtnColor);
-			((ImageView)BtnTextLeft).SetColorFilter(null);
-			((ImageView)BtnTextRight).SetColorFilter(null);
+			BtnTextCenter.SetColorFilter(this.BtnColor);
+			BtnTextLeft.SetColorFilter(null);
+			BtnTextRight.SetColorFilter(null);
 
 			if (!(await ShowProgressAsync()))
 			{
@@ -1136,9 +1136,9 @@ namespace AppLib
 			textGravity = "right";
 
 
-			((ImageView)BtnTextRight).SetColorFilter(this.BtnColor);
-			((ImageView)BtnTextLeft).SetColorFilter(null);
-			((ImageView)BtnTextCenter).SetColorFilter(null);
+			BtnTextRight.SetColorFilter(this.BtnColor);
+			BtnTextLeft.SetColorFilter(null);
+			BtnTextCenter.SetColorFilter(null);
 
 			if (!(await ShowProgressAsync()))
 			{
@@ -1164,9 +1164,7 @@ namespace AppLib
 
 			this.WatermarkSeekBar.Enabled = this.WatermarkChecked;
 
-			bool status = await ShowProgressAsync();
-
-			if (!status)
+			if (!(await ShowProgressAsync()))
 			{
 				DlgPrompt.Dismiss();
 			}
@@ -1178,9 +1176,7 @@ namespace AppLib
 			// than one per progress step.
 			this.watermarkAlpha = e.SeekBar.Progress;
 
-			bool status = await ShowProgressAsync();
-
-			if (!status)
+			if (!(await ShowProgressAsync()))
 			{
 				DlgPrompt.Dismiss();
 			}
