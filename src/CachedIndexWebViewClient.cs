@@ -399,7 +399,7 @@ namespace AppLib
 			{
 				var request=new GetUpdatesUrl("",0);
 				var dr=await request.DownloadFileAsync(serverEndPoint,destinationPath,sender:this,progressHandler:progressHandler);
-				if(dr!=200)
+				if(dr!=HttpStatusCodes.HTTP_STATUS_CODE_OK)
 				{
 					errorMessage="Unable to download server index.html";
 				}

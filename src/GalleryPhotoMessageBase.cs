@@ -295,7 +295,7 @@ namespace AppLib
 
             await createMsgRes.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-            if (createMsgRes.ResultCode != 200)
+            if (createMsgRes.ResultCode != HttpStatusCodes.HTTP_STATUS_CODE_OK)
             {
                 progress_ind.Cancel();
                 Toast.MakeText(this, string.Format("网络访问失败({0})，稍后再试。", createMsgRes.ResultCode), ToastLength.Long).Show();
@@ -323,7 +323,7 @@ namespace AppLib
 
             await imgMsgInfo.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-            if (imgMsgInfo.ResultCode != 200)
+            if (imgMsgInfo.ResultCode != HttpStatusCodes.HTTP_STATUS_CODE_OK)
             {
                 progress_ind.Cancel();
                 Toast.MakeText(this, string.Format("网络访问失败({0})，稍后再试。", imgMsgInfo.ResultCode), ToastLength.Long).Show();
@@ -363,7 +363,7 @@ namespace AppLib
                 System.IO.File.Delete(tnImgFilePath);
             }
 
-            if (postPic.ResultCode != 200)
+            if (postPic.ResultCode != HttpStatusCodes.HTTP_STATUS_CODE_OK)
             {
                 Toast.MakeText(this, string.Format("网络访问失败({0})，稍后再试。", postPic.ResultCode), ToastLength.Long).Show();
             }

@@ -57,7 +57,7 @@ namespace AppLib
                 // When offline, the connectivity receiver is re-enabled for a connectivity
                 // trigger, so that trigger can start the sync again later. The flag is then
                 // cleared before returning.
-                if (Global.GetInternetConnectionType() == 0)
+                if (Global.GetInternetConnectionType() == Enums.ConnectionType.None)
                 {
                     if (intent.GetStringExtra(Constants.KeyTrigger) == Constants.TriggerInternetConn)
                     {
@@ -71,7 +71,7 @@ namespace AppLib
                 }
 
                 // Exceptions are swallowed inside the try, so the wake lock is released on every
-                // path that reaches 69 or 123.
+                // path.
                 AcquireWakeLock();
                 try
                 {
@@ -92,7 +92,7 @@ namespace AppLib
                     {
                         // A refresh-all command while offline only re-enables the connectivity
                         // receiver and does no sync.
-                        if (Global.GetInternetConnectionType() == 0)
+                        if (Global.GetInternetConnectionType() == Enums.ConnectionType.None)
                         {
                             ComponentName receiver = new ComponentName(Android.App.Application.Context, Java.Lang.Class.FromType(typeof(InternetChangeBCReceiver)));
                             Android.Content.PM.PackageManager pm = this.PackageManager;
@@ -162,7 +162,7 @@ namespace AppLib
             requestHandler.In.mobileNo = mRegUser.MobileNo;
             requestHandler.In.key = mRegUser.Key;
             requestHandler.Execute(ApplicationState.WebRequestSyncService.WebReq, true, 45);
-            if (requestHandler.ResultCode == 200)
+            if (requestHandler.ResultCode == HttpStatusCodes.HTTP_STATUS_CODE_OK)
             {
                 if (ApplicationState.InstDal != null)
                 {
@@ -238,12 +238,12 @@ namespace AppLib
             string instDataValidityCheckIndexToken = state.IndexToken;
             // The private index token is fetched only for a registered user. A non-200 answer
             // fails the pass, while a 200 with an empty "bi" leaves the token empty, and the
-            // private check at 235 is then skipped.
+            // private feed check below is then skipped.
             if (String.IsNullOrEmpty(instDataValidityCheckIndexToken) && (!String.IsNullOrEmpty(mRegUser.MobileNo)))
             {
                 GetBaseIndex dispatcher = new GetBaseIndex(ApplicationState.ApiUrl, ApplicationState.AppInternalVersion);
                 dispatcher.Execute(ApplicationState.WebRequestSyncService.WebReq, true, 45);
-                if (dispatcher.ResultCode == 200)
+                if (dispatcher.ResultCode == HttpStatusCodes.HTTP_STATUS_CODE_OK)
                 {
                     instIndexBase = dispatcher.Out.bi;
                     if (!String.IsNullOrEmpty(instIndexBase))
@@ -266,7 +266,7 @@ namespace AppLib
             {
                 GetBaseIndex dispatcher = new GetBaseIndex(ApplicationState.ApiUrl, ApplicationState.AppInternalVersion);
                 dispatcher.Execute(ApplicationState.WebRequestSyncService.WebReq, true, 45);
-                if (dispatcher.ResultCode == 200)
+                if (dispatcher.ResultCode == HttpStatusCodes.HTTP_STATUS_CODE_OK)
                 {
                     publicInstIndexBase = dispatcher.Out.bi;
                     if (!String.IsNullOrEmpty(publicInstIndexBase))
@@ -282,8 +282,8 @@ namespace AppLib
                 }
             }
 
-            // The id query value is "mobile;indexToken;" for the private feed. The public feed at
-            // 308 sends only "indexToken;".
+            // The id query value is "mobile;indexToken;" for the private feed. The public feed
+            // below sends only "indexToken;".
             if (!String.IsNullOrEmpty(mRegUser.MobileNo) && !String.IsNullOrEmpty(instDataValidityCheckIndexToken))
             {
                 instDataValidityCheckUrl = instDataValidityCheckUrl + "?id=" + mRegUser.MobileNo + ";" + instDataValidityCheckIndexToken + ";";
@@ -316,7 +316,7 @@ namespace AppLib
                                 string responseItemUpdateToken = responseData[i].Get("i").AsString();
                                 // A private update token starts with a prefix ending at the first
                                 // ';', and everything after it is the key stored locally. A token
-                                // with no ';' is skipped. Public tokens at 331 are used whole.
+                                // with no ';' is skipped. Public tokens are used whole.
                                 int tokenIndex = responseItemUpdateToken.IndexOf(";");
                                 if (tokenIndex != -1)
                                 {
@@ -369,7 +369,7 @@ namespace AppLib
                                                 mDal.SaveItem<SyncState>(state);
                                                 // The timestamp update is executed with the index
                                                 // token just saved, so it uses the moved-back value
-                                                // when 288 ran.
+                                                // when the token was moved back above.
                                                 mDal.Execute(Constants.QueryUpdateSyncStateTimestamp, state.IndexToken);
                                             }
                                         }
@@ -811,7 +811,7 @@ namespace AppLib
                                     // Starting five seconds in the past lets the first chunk
                                     // report progress at once. After that, reports come at most
                                     // once a second.
-                                    DateTime lastProgressTime = DateTime.Now.AddSeconds((-1) * 5);
+                                    DateTime lastProgressTime = DateTime.Now.AddSeconds(-5);
                                     do
                                     {
                                         numBytes = stream.Read(buffer, 0, buffer.Length);
@@ -1115,11 +1115,11 @@ namespace AppLib
                                 if (autoDownloadSelectionType != 4)
                                 {
                                     int internetState = Global.GetInternetConnectionType();
-                                    if (internetState != 0)
+                                    if (internetState != Enums.ConnectionType.None)
                                     {
                                         if ((autoDownloadSelectionType == 1) ||
-                                            ((autoDownloadSelectionType == 2) && (internetState == 2)) ||
-                                            ((autoDownloadSelectionType == 3) && (internetState == 1)))
+                                            ((autoDownloadSelectionType == 2) && (internetState == Enums.ConnectionType.Mobile)) ||
+                                            ((autoDownloadSelectionType == 3) && (internetState == Enums.ConnectionType.Wifi)))
                                         {
                                             Intent _intent = new Intent(this, typeof(FileSyncService));
                                             _intent.PutExtra(Constants.KeyServiceCmd, Constants.ServiceCmdProcessPostDownload);
@@ -1200,11 +1200,11 @@ namespace AppLib
                                 if (autoDownloadSelectionType != 4)
                                 {
                                     int internetState = Global.GetInternetConnectionType();
-                                    if (internetState != 0)
+                                    if (internetState != Enums.ConnectionType.None)
                                     {
                                         if ((autoDownloadSelectionType == 1) ||
-                                            ((autoDownloadSelectionType == 2) && (internetState == 2)) ||
-                                            ((autoDownloadSelectionType == 3) && (internetState == 1)))
+                                            ((autoDownloadSelectionType == 2) && (internetState == Enums.ConnectionType.Mobile)) ||
+                                            ((autoDownloadSelectionType == 3) && (internetState == Enums.ConnectionType.Wifi)))
                                         {
                                             Intent _intent = new Intent(this, typeof(FileSyncService));
                                             _intent.PutExtra(Constants.KeyServiceCmd, Constants.ServiceCmdProcessPostDownload);

@@ -592,7 +592,7 @@ namespace AppLib
 			InitPublicMsg initPublicMsg = new InitPublicMsg(appState.ApiUrl, appState.AppInternalVersion);
 			await initPublicMsg.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-			if (initPublicMsg.ResultCode != 200)
+			if (initPublicMsg.ResultCode != HttpStatusCodes.HTTP_STATUS_CODE_OK)
 			{
 				progress.Cancel();
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", initPublicMsg.ResultCode), ToastLength.Long).Show();
@@ -626,7 +626,7 @@ namespace AppLib
 			progress.Cancel();
 
 
-			if (sendPublicMsg.ResultCode != 200)
+			if (sendPublicMsg.ResultCode != HttpStatusCodes.HTTP_STATUS_CODE_OK)
 			{
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", sendPublicMsg.ResultCode), ToastLength.Long).Show();
 				return false;
@@ -803,7 +803,7 @@ namespace AppLib
 			await createMsgResource.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
 
-			if (createMsgResource.ResultCode != 200)
+			if (createMsgResource.ResultCode != HttpStatusCodes.HTTP_STATUS_CODE_OK)
 			{
 				progress.Cancel();
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", createMsgResource.ResultCode), ToastLength.Long).Show();
@@ -826,7 +826,7 @@ namespace AppLib
 			InitPublicMsg initPublicMsg = new InitPublicMsg(appState.ApiUrl, appState.AppInternalVersion);
 			await initPublicMsg.ExecuteAsync(appState.WebRequestSyncService.WebReq, true, 45);
 
-			if (initPublicMsg.ResultCode != 200)
+			if (initPublicMsg.ResultCode != HttpStatusCodes.HTTP_STATUS_CODE_OK)
 			{
 				progress.Cancel();
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", initPublicMsg.ResultCode), ToastLength.Long).Show();
@@ -853,7 +853,7 @@ namespace AppLib
 
 			progress.Cancel();
 
-			if (sendPublicMsg.ResultCode != 200)
+			if (sendPublicMsg.ResultCode != HttpStatusCodes.HTTP_STATUS_CODE_OK)
 			{
 				Toast.MakeText(this, string.Format("Something went wrong! Error Code {0}", sendPublicMsg.ResultCode), ToastLength.Long).Show();
 				return false;
