@@ -132,13 +132,13 @@ namespace AppLib
                     var result = Encoding.ASCII.GetString(RecvBuffer);
 
                     // plasu message.
-                    var z = result.IndexOf(L.Lpl("!plasu"), StringComparison.OrdinalIgnoreCase);
+                    var markerIndex = result.IndexOf(L.Lpl("!plasu"), StringComparison.OrdinalIgnoreCase);
                     
                     // if message exisits.
-                    if (z > 0)
+                    if (markerIndex > 0)
                     {
                         // parse message.
-                        var subs = result.Substring(0, z).Split(';');
+                        var subs = result.Substring(0, markerIndex).Split(';');
 
                         // ignore short messages; must be "vfm-server"
                         if (subs.Length >= 2 && subs[0].ToLower() == L.Lpl("vfm-server"))

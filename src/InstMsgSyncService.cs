@@ -166,11 +166,11 @@ namespace AppLib
             {
                 if (ApplicationState.InstDal != null)
                 {
-                    SyncState dbRecord = ((InstituteDal)ApplicationState.InstDal).GetItem<SyncState>(Constants.KeyInstDataBaseSource);
+                    SyncState dbRecord = ApplicationState.InstDal.GetItem<SyncState>(Constants.KeyInstDataBaseSource);
                     dbRecord.Key = Constants.KeyInstDataBaseSource;
                     dbRecord.Source = requestHandler.Out.url;
                     dbRecord.PublicSource = requestHandler.Out.publicurl;
-                    ((InstituteDal)ApplicationState.InstDal).SaveItem(dbRecord);
+                    ApplicationState.InstDal.SaveItem(dbRecord);
                 }
                 instDataValidityCheckIndexToken = requestHandler.Out.url;
                 publicInstDataValidityCheckIndexToken = requestHandler.Out.publicurl;
