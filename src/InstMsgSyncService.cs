@@ -1108,9 +1108,8 @@ namespace AppLib
                             {
                                 ItemCount++;
                                 // Auto-download preference: 4 never downloads, 1 downloads on any
-                                // connection, 2 only when the connection type is 2, and 3 only
-                                // when it is 1. The default when unset is 1. Connection type 0
-                                // (offline) never starts a download.
+                                // connection, 2 only on mobile data, and 3 only on Wi-Fi. The
+                                // default when unset is 1. Offline never starts a download.
                                 int autoDownloadSelectionType = PlatformUtils.GetIntPreference(Constants.PrefsTagName, Constants.AutoDownloadSelection, 1);
                                 if (autoDownloadSelectionType != 4)
                                 {
